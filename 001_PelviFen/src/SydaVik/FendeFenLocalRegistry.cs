@@ -54,7 +54,7 @@ namespace SydaVik
             }
         }
 
-        public static string ReadFromRegistry(string keyName, string defaultValue)
+        public static string ReadFromRegistry(string keyName, string defaultValue = "")
         {
             // Opens read-only and creates nothing, so a read before any write returns
             // defaultValue.
