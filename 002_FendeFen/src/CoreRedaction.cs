@@ -5,6 +5,12 @@ using System.Text.RegularExpressions;
 
 namespace FendeFen
 {
+    public enum RedactionSpanKind
+    {
+        Replaced,
+        Residue
+    }
+
     /// <summary>
     /// One detected candidate in a document. <see cref="Start"/> and
     /// <see cref="Length"/> are 0-based offsets into the document's <c>text</c>.

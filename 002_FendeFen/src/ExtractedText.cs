@@ -2,6 +2,14 @@ using System.Collections.Generic;
 
 namespace FendeFen
 {
+    public enum TextSourceStatus
+    {
+        Done,
+        NeedsOcr,
+        NeedsWord,
+        Unsupported
+    }
+
     public class ExtractedText
     {
         public TextSourceStatus Status;

@@ -12,6 +12,13 @@ using Microsoft.Web.WebView2.WinForms;
 
 namespace FendeFen
 {
+    public enum ChatTurnKind
+    {
+        User,
+        Assistant,
+        Warning
+    }
+
     /// <summary>
     /// One chat turn. The pane's controller builds these from markdown it has already scrubbed;
     /// the view only decides how to put them on the screen.

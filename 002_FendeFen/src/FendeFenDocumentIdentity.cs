@@ -171,6 +171,16 @@ namespace FendeFen
         }
     }
 
+    /// <summary>One chat message from a poll.</summary>
+    public class McpChatMessage
+    {
+        public int Id;
+        public string Role = "";
+        public string Speaker = "";
+        public string Text = "";
+        public string Html = "";
+    }
+
     /// <summary>Result of one poll.</summary>
     public class McpPollResult
     {

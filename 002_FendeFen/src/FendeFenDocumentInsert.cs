@@ -3,6 +3,12 @@ using System.Text;
 
 namespace FendeFen
 {
+    public enum InsertMode
+    {
+        Insert,
+        Replace
+    }
+
     /// <summary>
     /// Placing a chat answer into the document. The placement fails with a
     /// reason rather than guessing when there is no open document or no

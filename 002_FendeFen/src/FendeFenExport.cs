@@ -7,6 +7,12 @@ using System.Text.RegularExpressions;
 
 namespace FendeFen
 {
+    public class ExportFile
+    {
+        public string Name;
+        public string Content;
+    }
+
     /// <summary>Redacted plain text, packaged for the AI. Redaction still decides WHAT is
     /// released (the items and the acceptance state), the export decides only HOW the released
     /// result travels - one file per document, with instructions.</summary>
