@@ -186,7 +186,7 @@ public static List<(string fieldName, string fieldCaption, string fieldType, str
 			{
 				fieldDetail = ((item.Children()["selection"]).Single()).ToString();
 			}
-			results.Add((fieldName, fieldCaption, tableReference, fieldType, fieldDetail));
+			results.Add((fieldName, fieldCaption, fieldType, tableReference, fieldDetail));
 		}
 	}
 	catch	{ }
