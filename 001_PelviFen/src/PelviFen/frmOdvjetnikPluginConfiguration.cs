@@ -90,6 +90,7 @@ namespace PelviFen
 
             // Reloads only after every key is written, so the ribbon's fields match what was just
             // stored. The button's OK DialogResult then closes the form.
+            curRibbon._odoo_token = curRibbon._odoo_db = curRibbon._odoo_url = curRibbon._odoo_user = "";
             curRibbon.LoadConfiguration();
         }
 
