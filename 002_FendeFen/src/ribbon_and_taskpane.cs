@@ -420,9 +420,9 @@ namespace FendeFen
                         Directory.CreateDirectory(temp_templates_folder);
                     }
                     // The timestamp from DateTime.Now.ToString() depends on the current culture.
-                    // Colons, spaces and dots are replaced with underscores so that the text can
-                    // be part of a file name.
-                    string temp_template_path = temp_templates_folder + @"\" + "Signature_Document_" + DateTime.Now.ToString().Replace(':', '_').Replace(' ', '_').Replace('.','_');
+                    // Colons, spaces, dots and slashes are replaced with underscores so that the
+                    // text can be part of a file name.
+                    string temp_template_path = temp_templates_folder + @"\" + "Signature_Document_" + DateTime.Now.ToString().Replace(':', '_').Replace(' ', '_').Replace('.','_').Replace('/', '_');
                     if (Globals.ThisAddIn.Application.ActiveDocument.Path != "")
                     {
                         file_name = Globals.ThisAddIn.Application.ActiveDocument.FullName;
