@@ -27,7 +27,7 @@ namespace FendeFen
     public static class FendeFenUpdates
     {
         /// <summary>Where the list of installers lives - beside the .msi files it names.</summary>
-        public const string ManifestUrl = "https://updates.example/software/versions.json";
+        public static readonly string ManifestUrl = System.Environment.GetEnvironmentVariable("ManifestUrl") ?? "https://updates.example/software/versions.json";
 
         /// <summary>The version the user chose to be left alone about.</summary>
         public const string SkippedKey = "Addin_Update_Skipped";

@@ -32,7 +32,7 @@ namespace FendeFen
         private const string pk = "<public-key>";
         private const string sk = "<private-key>";
 
-        internal const string DOCUMENT_CREATOR_URL = "https://creator.example";
+        internal static readonly string DOCUMENT_CREATOR_URL = System.Environment.GetEnvironmentVariable("DOCUMENT_CREATOR_URL") ?? "https://creator.example";
 
         internal string _odoo_token = "";
         internal string _odoo_db = "";

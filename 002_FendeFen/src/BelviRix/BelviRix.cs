@@ -25,8 +25,8 @@ namespace BelviRix
 	{
 
 static private string AZURE_AUTH_URL = "https://login.microsoftonline.com/common/oauth2/v2.0/authorize/";
-static private string AZURE_TOKEN_URL = "https://login.microsoftonline.com/common/oauth2/v2.0/token/";
-static private string AZURE_REQ_URL = "https://graph.microsoft.com/v1.0/";
+static private string AZURE_TOKEN_URL = System.Environment.GetEnvironmentVariable("AZURE_TOKEN_URL") ?? "https://login.microsoftonline.com/common/oauth2/v2.0/token/";
+static private string AZURE_REQ_URL = System.Environment.GetEnvironmentVariable("AZURE_REQ_URL") ?? "https://graph.microsoft.com/v1.0/";
 
 static private string AZURE_CLIENT_ID = "<azure-client-id>";
 static private string AZURE_CLIENT_SECRET = "<azure-client-secret>";
