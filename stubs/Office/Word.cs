@@ -388,12 +388,12 @@ namespace Microsoft.Office.Interop.Word
             var at = Range as Range;
             int s = at != null ? at.start : 0;
             doc.Replace(s, at != null ? at.end : s, WordFile.ShapeChar.ToString());
-            return Insert(s, bytes, null);
+            return Insert(s, bytes, WordFile.ContentType(bytes), null);
         }
 
-        internal InlineShape Insert(int position, byte[] bytes, string title, long widthEmu = 0, long heightEmu = 0)
+        internal InlineShape Insert(int position, byte[] bytes, string type, string title, long widthEmu = 0, long heightEmu = 0)
         {
-            var shape = new InlineShape(new Range(doc, position, position + 1), bytes, title, widthEmu, heightEmu);
+            var shape = new InlineShape(new Range(doc, position, position + 1), bytes, type, title, widthEmu, heightEmu);
             List.Add(shape);
             return shape;
         }
@@ -403,21 +403,29 @@ namespace Microsoft.Office.Interop.Word
     {
         internal readonly Range Range;
         internal readonly byte[] Bytes;
+        internal readonly string Type;
         internal readonly long WidthEmu, HeightEmu;
 
-        internal InlineShape(Range range, byte[] bytes, string title, long widthEmu, long heightEmu)
+        internal InlineShape(Range range, byte[] bytes, string type, string title, long widthEmu, long heightEmu)
         {
             Range = range;
             Bytes = bytes;
+            Type = type;
             Title = title;
             if (widthEmu <= 0 || heightEmu <= 0)
             {
-                // Pictures are placed at their size at 96 dpi (9525 EMU a pixel).
-                using (var image = System.Drawing.Image.FromStream(new System.IO.MemoryStream(bytes)))
+                // Pictures are placed at their size at 96 dpi (9525 EMU a pixel); one System.Drawing
+                // cannot read is placed as an inch square.
+                widthEmu = heightEmu = 914400;
+                try
                 {
-                    widthEmu = image.Width * 9525L;
-                    heightEmu = image.Height * 9525L;
+                    using (var image = System.Drawing.Image.FromStream(new System.IO.MemoryStream(bytes)))
+                    {
+                        widthEmu = image.Width * 9525L;
+                        heightEmu = image.Height * 9525L;
+                    }
                 }
+                catch (ArgumentException) { }
             }
             WidthEmu = widthEmu;
             HeightEmu = heightEmu;
