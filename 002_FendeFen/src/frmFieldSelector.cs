@@ -27,10 +27,8 @@ namespace FendeFen
         private Label labelValue;
         internal Button buttonOk;
 
-        private Field Selected
-        {
-            get { return treeFields.SelectedNode == null ? null : treeFields.SelectedNode.Tag as Field; }
-        }
+        // Kept from AfterSelect: the tree's own selection does not outlive the closed dialog under Mono.
+        private Field Selected;
 
         public string SelectedTechnicalFieldName { get { return Selected == null ? "" : Selected.Name; } }
         public string SelectedTechnicalFieldDisplayTitle { get { return Selected == null ? "" : Selected.Title; } }
@@ -80,6 +78,7 @@ namespace FendeFen
             comboBoxFormating.SelectedIndex = -1;
             comboBoxValue.Items.Clear();
             comboBoxValue.Text = "";
+            Selected = null;
             // The active document may have changed since the last time, so the list is read anew.
             treeFields.Nodes.Clear();
             string model = ribbon.GetCurrentDocumentTemplateModel();
@@ -127,6 +126,7 @@ namespace FendeFen
         private void treeFields_AfterSelect(object sender, TreeViewEventArgs e)
         {
             // A selection field offers its stored values, e.g. [["draft","Draft"],["paid","Paid"]].
+            Selected = e.Node.Tag as Field;
             comboBoxValue.Items.Clear();
             if (Selected != null && Selected.Detail.StartsWith("["))
             {
