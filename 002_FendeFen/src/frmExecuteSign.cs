@@ -68,7 +68,7 @@ namespace FendeFen
 
         private void AddLabel(string text, int top)
         {
-            Controls.Add(new Label { Text = text, Location = new Point(10, top), Size = new Size(144, 13), TextAlign = ContentAlignment.TopRight });
+            Controls.Add(new Label { Text = text, Location = new Point(10, top), Size = new Size(144, 17), TextAlign = ContentAlignment.TopRight });
         }
 
         private TextBox AddRow(string label, int top)

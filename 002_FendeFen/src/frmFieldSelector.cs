@@ -47,14 +47,16 @@ namespace FendeFen
             treeFields = new TreeView { Location = new Point(10, 42), Size = new Size(400, 320), HideSelection = false };
             treeFields.BeforeExpand += treeFields_BeforeExpand;
             treeFields.AfterSelect += treeFields_AfterSelect;
-            labelFormating = new Label { Text = "Formatting", Location = new Point(10, 378), Size = new Size(90, 13) };
+            labelFormating = new Label { Text = "Formatting", Location = new Point(10, 378), Size = new Size(90, 17) };
             comboBoxFormating = new ComboBox { Location = new Point(105, 375), Size = new Size(305, 21), DropDownStyle = ComboBoxStyle.DropDownList };
             comboBoxFormating.Items.AddRange(new object[] { "", "UPPERCASE", "lowercase", "Title Case", "Cardinal", "Ordinal", "Date Formal (1. January 2025)" });
-            labelValue = new Label { Text = "Value", Location = new Point(10, 378), Size = new Size(90, 13) };
+            labelValue = new Label { Text = "Value", Location = new Point(10, 378), Size = new Size(90, 17) };
             comboBoxValue = new ComboBox { Location = new Point(105, 375), Size = new Size(305, 21) };
             buttonOk = new Button { Text = "&OK", DialogResult = DialogResult.OK, Location = new Point(254, 435), Size = new Size(75, 23) };
             Button buttonCancel = new Button { Text = "&Cancel", DialogResult = DialogResult.Cancel, Location = new Point(335, 435), Size = new Size(75, 23) };
             Controls.AddRange(new Control[] { labelStatus, treeFields, labelFormating, comboBoxFormating, labelValue, comboBoxValue, buttonOk, buttonCancel });
+            // Focus starts after the tree: a focused tree selects its first field, and no field is a valid answer.
+            treeFields.TabIndex = Controls.Count;
             AcceptButton = buttonOk;
             CancelButton = buttonCancel;
         }

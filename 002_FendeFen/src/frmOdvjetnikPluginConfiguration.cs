@@ -113,7 +113,7 @@ namespace FendeFen
         /// <summary>A label at the left and a text box filling the rest of one row of a group.</summary>
         private static TextBox AddRow(GroupBox group, string label, int top)
         {
-            group.Controls.Add(new Label { Text = label, Location = new Point(7, top + 3), Size = new Size(150, 13), TextAlign = ContentAlignment.TopRight });
+            group.Controls.Add(new Label { Text = label, Location = new Point(7, top + 3), Size = new Size(150, 17), TextAlign = ContentAlignment.TopRight });
             TextBox box = new TextBox { Location = new Point(163, top), Size = new Size(group.Width - 169, 20), Anchor = AnchorStyles.Top | AnchorStyles.Left | AnchorStyles.Right };
             group.Controls.Add(box);
             return box;
@@ -132,7 +132,7 @@ namespace FendeFen
             this.groupBox1.Controls.Add(this.buttonTest);
 
             this.groupBox2 = new GroupBox { Text = "Signature", Location = new Point(5, 189), Size = new Size(789, 370), Anchor = AnchorStyles.Top | AnchorStyles.Left | AnchorStyles.Right };
-            this.groupBox2.Controls.Add(new Label { Text = "Language", Location = new Point(7, 29), Size = new Size(150, 13), TextAlign = ContentAlignment.TopRight });
+            this.groupBox2.Controls.Add(new Label { Text = "Language", Location = new Point(7, 29), Size = new Size(150, 17), TextAlign = ContentAlignment.TopRight });
             this.comboBoxSignatureLang = new ComboBox { Location = new Point(163, 26), Size = new Size(200, 21) };
             this.comboBoxSignatureLang.Items.AddRange(frmExecuteSign.Languages);
             this.groupBox2.Controls.Add(this.comboBoxSignatureLang);

@@ -40,7 +40,7 @@ namespace FendeFen
             StartPosition = FormStartPosition.CenterParent;
             Icon = FendeFenIcon.Load();
 
-            labelStatus = new Label { Location = new Point(10, 8), Size = new Size(620, 15) };
+            labelStatus = new Label { Location = new Point(10, 8), Size = new Size(620, 17) };
             listTemplates = new ListView { Location = new Point(10, 28), Size = new Size(460, 260), View = View.Details, FullRowSelect = true, MultiSelect = false, HideSelection = false };
             listTemplates.Columns.Add("Name", 150);
             listTemplates.Columns.Add("Model", 120);
@@ -55,9 +55,9 @@ namespace FendeFen
             buttonCreate = new Button { Text = "Create", Location = new Point(100, 96), Size = new Size(100, 23) };
             buttonCreate.Click += buttonCreate_Click;
             groupNew.Controls.AddRange(new Control[] {
-                new Label { Text = "Name", Location = new Point(10, 23), Size = new Size(85, 13) }, textBoxNewName,
-                new Label { Text = "Description", Location = new Point(10, 49), Size = new Size(85, 13) }, textBoxNewDescription,
-                new Label { Text = "Model", Location = new Point(10, 75), Size = new Size(85, 13) }, comboBoxNewModel, buttonCreate });
+                new Label { Text = "Name", Location = new Point(10, 23), Size = new Size(85, 17) }, textBoxNewName,
+                new Label { Text = "Description", Location = new Point(10, 49), Size = new Size(85, 17) }, textBoxNewDescription,
+                new Label { Text = "Model", Location = new Point(10, 75), Size = new Size(85, 17) }, comboBoxNewModel, buttonCreate });
 
             buttonOpen = new Button { Text = "&Open", Location = new Point(10, 435), Size = new Size(100, 23) };
             buttonOpen.Click += (s, e) => Answer(DialogResult.OK, listVersions.SelectedItem != null);
