@@ -128,9 +128,9 @@ namespace PelviFen
             // 
             this.labelStatus.Anchor = ((AnchorStyles)(((AnchorStyles.Bottom | AnchorStyles.Left) | AnchorStyles.Right)));
             this.labelStatus.ForeColor = Color.DarkOrange;
-            this.labelStatus.Location = new Point(9, 289);
+            this.labelStatus.Location = new Point(9, 287);
             this.labelStatus.Name = "labelStatus";
-            this.labelStatus.Size = new Size(479, 13);
+            this.labelStatus.Size = new Size(479, 17);
             this.labelStatus.TabIndex = 4;
             // 
             // buttonTrack
