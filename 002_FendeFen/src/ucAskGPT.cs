@@ -23,14 +23,16 @@ namespace FendeFen
         private FendeFenOdvjetnikRibbon _ribbon;
         private readonly FendeFenSetupState _setup = new FendeFenSetupState();
         private readonly FendeFenSupportingFiles _files = new FendeFenSupportingFiles();
-        private FendeFenRedactionMap _map;
+        internal FendeFenRedactionMap _map;
         private FendeFenOfficeVocabulary _vocabulary;
         private FendeFenPluginContract.Status _contract;
-        private List<KnownEntity> _caseEntities = new List<KnownEntity>();
+        internal List<KnownEntity> _caseEntities = new List<KnownEntity>();
         private List<FendeFenMcpChat.MatterFieldNote> _caseFields = new List<FendeFenMcpChat.MatterFieldNote>();
         private RedactionResult _result;
-        private string _uuid, _root, _matterModel, _matterName, _tokenNote, _decisionShown;
-        private int _matterId, _chatId, _lastId;
+        internal string _uuid;
+        private string _root, _matterModel, _matterName, _tokenNote, _decisionShown;
+        internal int _chatId;
+        private int _matterId, _lastId;
         private bool _local, _polling, _filling;
 
         internal readonly Label _summary, _notice, _problem, _promise, _about;
