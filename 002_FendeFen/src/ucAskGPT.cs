@@ -327,6 +327,8 @@ namespace FendeFen
         {
             string text = FendeFenTextNormaliser.FromWordText(App.ActiveDocument.Content.Text ?? "");
             _result = FendeFenRedactor.Redact(FendeFenTextNormaliser.Normalise(text, null), Options());
+            // Unredacted, what leaves is the text as it stands; the spans still show what would have gone.
+            if (!_setup.Redacting) _result.RedactedText = _result.OriginalText;
             return _result;
         }
 
@@ -399,7 +401,7 @@ namespace FendeFen
             _setup.NoteRedaction(result.ResidueCount);
             ShowState();
             bool redacting = _setup.Redacting;
-            string document = redacting ? result.RedactedText : result.OriginalText;
+            string document = result.RedactedText;
             // The selection leaves with the same placeholders as the document it was taken from.
             if (redacting && selection.Length > 0)
                 selection = FendeFenWorkingSet.RedactFiles(result, new[] { selection }, Options())[0].RedactedText;
