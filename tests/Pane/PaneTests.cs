@@ -13,8 +13,16 @@ using Word = Microsoft.Office.Interop.Word;
 namespace Tests
 {
     /// <summary>The Work with AI pane, driven through its own buttons as the lawyer would.</summary>
-    public class PaneTests
+    public class PaneTests : IDisposable
     {
+        static readonly List<Form> windows = new List<Form>();
+
+        public void Dispose()
+        {
+            foreach (Form window in windows) window.Close();
+            windows.Clear();
+        }
+
         const string Names = "Ana Novak sued Horvat Gradnja d.o.o. over the lease.";
         string root = Path.Combine(Path.GetTempPath(), "fendefen-pane-" + Guid.NewGuid().ToString("N"));
 
@@ -46,6 +54,7 @@ namespace Tests
             pane.Dock = DockStyle.Fill;
             window.Controls.Add(pane);
             window.Show();
+            windows.Add(window);
             Until(() => pane._case.Items.Count > 0 || pane._read.Visible);
             return pane;
         }
