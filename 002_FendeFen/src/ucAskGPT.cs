@@ -84,9 +84,10 @@ namespace FendeFen
             _redact.CheckedChanged += (s, e) => { _setup.SetRedacting(_redact.Checked); ShowState(); };
             _accept = new CheckBox { Text = "Accept the residue", AutoSize = true };
             _accept.CheckedChanged += (s, e) => { if (_accept.Checked) _setup.AcceptResidue(); ShowState(); };
-            _setupPanel = Row(new Label { Text = "Case", AutoSize = true }, _case, new Label { Text = "Persona", AutoSize = true }, _persona,
-                new Label { Text = "Privacy", AutoSize = true }, _privacy, _promise, _redact, _accept,
+            _setupPanel = Row(new Label { Text = "Case", Width = 60 }, _case, new Label { Text = "Persona", Width = 60 }, _persona,
+                new Label { Text = "Privacy", Width = 60 }, _privacy, _promise, _redact, _accept,
                 Btn("Hide setup", (s, e) => { _setup.SetManual(false); ShowState(); }));
+            foreach (Control c in new Control[] { _case, _persona, _privacy, _promise }) _setupPanel.SetFlowBreak(c, true);
             _privacy.SelectedItem = McpRetention.Normal;
 
             _decisions = Row();
@@ -95,7 +96,7 @@ namespace FendeFen
             _sections = new FendeFenWrappingList { Dock = DockStyle.Fill };
             _insert = Btn("Insert", (s, e) => PlaceSection(InsertMode.Insert));
             _replace = Btn("Replace selection", (s, e) => PlaceSection(InsertMode.Replace));
-            var sectionBar = Row(new Label { Text = "Place the chosen part at the cursor:", AutoSize = true }, _insert, _replace);
+            var sectionBar = Row(new Label { Text = "At the cursor:", AutoSize = true }, _insert, _replace);
             sectionBar.Dock = DockStyle.Bottom;
             _sectionPanel = new Panel { Dock = DockStyle.Bottom, Height = 150, Visible = false };
             _sectionPanel.Controls.Add(_sections);
