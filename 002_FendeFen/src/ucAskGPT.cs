@@ -304,6 +304,14 @@ namespace FendeFen
             ShowState();
         }
 
+        /// <summary>False, and the pane loads the active document, when that is not the one it holds.</summary>
+        private bool Current()
+        {
+            if (App.Documents.Count > 0 && FendeFenDocumentIdentity.TryGet(App.ActiveDocument) == _uuid) return _map != null;
+            Connect();
+            return false;
+        }
+
         private static void Fill(ComboBox box, List<McpNamedRecord> records)
         {
             box.Items.Clear();
@@ -393,7 +401,7 @@ namespace FendeFen
 
         private void Send()
         {
-            if (_map == null) return;
+            if (!Current()) return;
             if (_local) { Export(); return; }
             string question = _input.Text.Trim();
             if (question.Length == 0) return;
@@ -565,7 +573,7 @@ namespace FendeFen
 
         private void Preview()
         {
-            if (_map == null) return;
+            if (!Current()) return;
             var form = new frmRedactionPreview(Redact(), _map, _vocabulary, Redact, _setup.Redacting, _map.IsPersistent,
                 _caseFields, _files, (document, files) => FendeFenWorkingSet.RedactFiles(document, files.Select(f => f.Extracted.Text), Options()));
             form.ShowDialog(this);
@@ -619,6 +627,7 @@ namespace FendeFen
 
         private void ReadAnswer()
         {
+            if (!Current()) return;
             PastedAnswer answer = FendeFenPasteBack.Parse(_input.Text);
             _input.Text = FendeFenLineEndings.ForBox(answer.Text);
             Redact();
