@@ -77,7 +77,7 @@ namespace StandIn
         private void Serve(HttpListenerContext context)
         {
             int status = 200;
-            object reply;
+            JToken reply;
             try
             {
                 var body = new MemoryStream();
@@ -86,11 +86,11 @@ namespace StandIn
                 lock (_gate) reply = Route(verb, path, body.ToArray(), context.Request.Headers["Authorization"], out status);
             }
             catch (Exception ex) { status = 500; reply = new JObject { ["error"] = ex.Message }; }
-            byte[] bytes = reply as byte[] ?? Encoding.UTF8.GetBytes(reply is JToken ? ((JToken)reply).ToString(Formatting.None) : reply.ToString());
+            byte[] bytes = Encoding.UTF8.GetBytes(((JToken)reply).ToString(Formatting.None));
             try
             {
                 context.Response.StatusCode = status;
-                context.Response.ContentType = reply is JToken ? "application/json; charset=utf-8" : reply is byte[] ? "application/octet-stream" : "text/plain; charset=utf-8";
+                context.Response.ContentType = "application/json; charset=utf-8";
                 context.Response.ContentLength64 = bytes.Length;
                 context.Response.OutputStream.Write(bytes, 0, bytes.Length);
                 context.Response.Close();
@@ -98,14 +98,13 @@ namespace StandIn
             catch (Exception) { }
         }
 
-        private object Route(string verb, string path, byte[] body, string authorization, out int status)
+        private JToken Route(string verb, string path, byte[] body, string authorization, out int status)
         {
             status = 200;
             string text = Encoding.UTF8.GetString(body);
             if (path == "/jsonrpc" && verb == "POST") return JsonRpc(text);
             if (path.TrimEnd('/').EndsWith("/token") && verb == "POST") return Token(text, out status);
             if (path.Contains("/drives/")) return Drive(verb, path, body, authorization, out status);
-            if (path.StartsWith("/drive/") && verb == "GET") return DriveContent(path, out status);
             if (path == "/director/sign" && verb == "POST") return Sign(text, out status);
             if (path.EndsWith("/versions.json") && verb == "GET") return Versions();
             status = 404;
@@ -198,17 +197,6 @@ namespace StandIn
             return parts.Any(p => p == "" || p == "." || p == ".." || p.IndexOfAny(new[] { '/', '\\' }) >= 0) ? null : Path.Combine(DataFolder, "drive", Path.Combine(parts));
         }
 
-        private JObject DriveItem(string id, string name, bool folder)
-        {
-            string rel = id.Replace('!', '/').Replace('~', '/');
-            return new JObject
-            {
-                ["id"] = id, ["name"] = name,
-                ["webUrl"] = Url + "/drive/" + string.Join("/", rel.Split('/').Select(Uri.EscapeDataString)),
-                [folder ? "folder" : "file"] = new JObject()
-            };
-        }
-
         private JToken Drive(string verb, string path, byte[] body, string authorization, out int status)
         {
             Func<string, string, JToken> fail = (what, message) => new JObject { ["error"] = new JObject { ["code"] = what, ["message"] = message } };
@@ -225,20 +213,9 @@ namespace StandIn
             else if (!isFolder && verb == "PUT") File.WriteAllBytes(Path.Combine(folder, name), body);
             else { status = 405; return fail("invalidRequest", verb + " is not supported here."); }
             status = 201;
-            return DriveItem(call.Groups[2].Value + "~" + name, name, isFolder);
-        }
-
-        /// <summary>What a webUrl shows: a stored file, or a folder's names one a line.</summary>
-        private object DriveContent(string path, out int status)
-        {
-            string[] parts = path.Substring("/drive/".Length).Split('/');
-            string file = parts.Length > 1 ? ItemPath(parts[0] + "!" + string.Join("~", parts.Skip(1))) : null;
-            status = 200;
-            if (file != null && File.Exists(file)) return File.ReadAllBytes(file);
-            if (file != null && Directory.Exists(file))
-                return string.Join("\n", Directory.GetFileSystemEntries(file).Select(Path.GetFileName).OrderBy(n => n));
-            status = 404;
-            return "No such item";
+            string id = call.Groups[2].Value + "~" + name;
+            // The item's web address is where it is stored.
+            return new JObject { ["id"] = id, ["name"] = name, ["webUrl"] = new Uri(ItemPath(id)).AbsoluteUri, [isFolder ? "folder" : "file"] = new JObject() };
         }
 
         /// <summary>The signing service: stores the document, its preview and the request's fields.</summary>
