@@ -118,18 +118,9 @@ namespace Tests
         static void Preview(ucAskGPT pane, Action<frmRedactionPreview> act)
         {
             Exception failure = null;
-            // Acted on from a timer of its own: Mono's timers do not tick inside their own handler,
-            // and the steps open message boxes that Dialogs has to answer.
-            Dialogs.Handle<frmRedactionPreview>(f => Later(() => { try { act(f); } catch (Exception ex) { failure = ex; } f.Close(); }));
+            Dialogs.Handle<frmRedactionPreview>(f => { try { act(f); } catch (Exception ex) { failure = ex; } f.Close(); });
             Click(pane, "Preview...");
             if (failure != null) throw new Exception("In the preview: " + failure.Message, failure);
-        }
-
-        static void Later(Action act)
-        {
-            var timer = new System.Windows.Forms.Timer { Interval = 10 };
-            timer.Tick += (s, e) => { timer.Stop(); act(); };
-            timer.Start();
         }
 
         /// <summary>Stores names in the document's redaction map, as an earlier preview would have.</summary>

@@ -56,7 +56,9 @@ namespace Tests
                 if (i < 0 || !form.Modal) continue;
                 Action<Form> act = pending[i].Value;
                 pending.RemoveAt(i);
-                act(form);
+                // Run outside the tick: a Mono timer does not tick again while its handler runs,
+                // so a dialog that act opens would otherwise never be answered.
+                form.BeginInvoke((Action)(() => act(form)));
                 return;
             }
         }
