@@ -246,10 +246,8 @@ namespace Tests
         [Fact]
         public void SendForSignatureWritesDocxAndPdfClosesAndTheServiceReceivesThem()
         {
-            string folder = Path.Combine(Path.GetTempPath(), "fendefen-sign-" + Guid.NewGuid().ToString("N"));
-            Directory.CreateDirectory(folder);
-            OpenTemplate("Power of attorney", "3");
-            app.ActiveDocument.SaveAs2(Path.Combine(folder, "Contract.docx"));
+            app.Documents.Add();
+            app.Selection.TypeText("The parties agree.");
             InsertSignature(1, null);
             InsertSignature(2, null);
             bool[] offered = null;
@@ -264,9 +262,10 @@ namespace Tests
 
             Assert.Equal(new[] { true, true, false, false }, offered);
             Assert.Equal(0, app.Documents.Count);
-            Assert.True(File.Exists(Path.Combine(folder, "Contract.docx")) && File.Exists(Path.Combine(folder, "Contract.pdf")));
+            // The unsaved document is written as Signature_Document_<time>.docx and .pdf.
             string received = Path.Combine(server.DataFolder, "signatures", "1");
-            Assert.True(File.Exists(Path.Combine(received, "Contract.docx")) && File.Exists(Path.Combine(received, "Contract.pdf")));
+            Assert.Equal(new[] { ".docx", ".json", ".pdf" }, Directory.GetFiles(received).Select(Path.GetExtension).OrderBy(e => e));
+            Assert.Contains(Directory.GetFiles(received), f => f.Contains("Signature_Document_") && f.EndsWith(".pdf"));
             JObject request = JObject.Parse(File.ReadAllText(Path.Combine(received, "request.json")));
             Assert.Equal("en", (string)request["lang"]);
             Assert.Equal("ana.novak@example.com", (string)request["fields"]["static|signature1"]);
