@@ -411,7 +411,7 @@ namespace Microsoft.Office.Interop.Word
             Range = range;
             Bytes = bytes;
             Type = type;
-            Title = title;
+            Title = title ?? "";
             if (widthEmu <= 0 || heightEmu <= 0)
             {
                 // Pictures are placed at their size at 96 dpi (9525 EMU a pixel); one System.Drawing
