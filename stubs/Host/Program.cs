@@ -38,18 +38,12 @@ namespace OfficeHost
 
     class RibbonControl : IRibbonControl
     {
-        public RibbonControl(string id, string tag) { Id = id; Tag = tag; }
+        public RibbonControl(string id) { Id = id; }
         public string Id { get; private set; }
-        public object Context { get { return null; } }
-        public string Tag { get; private set; }
     }
 
     class RibbonUI : IRibbonUI
     {
-        private readonly HostForm host;
-        public RibbonUI(HostForm host) { this.host = host; }
-        public void Invalidate() { host.RefreshRibbon(null); }
-        public void InvalidateControl(string ControlID) { host.RefreshRibbon(ControlID); }
     }
 
     /// <summary>Reaches AxHost's picture converter, as the add-ins do for the other direction.</summary>
@@ -145,23 +139,23 @@ namespace OfficeHost
                 customUI = XDocument.Parse(ribbon.GetCustomUI(mode == "word" ? "Microsoft.Word.Document" : "Microsoft.Outlook.Explorer")).Root;
                 foreach (XElement b in customUI.Descendants().Where(x => x.Name.LocalName == "button"))
                 {
-                    var control = new RibbonControl((string)b.Attribute("id"), (string)b.Attribute("tag"));
+                    var control = new RibbonControl((string)b.Attribute("id"));
                     var button = new Button { AutoSize = true, TextImageRelation = TextImageRelation.ImageAboveText, Tag = control.Id };
                     string onAction = (string)b.Attribute("onAction");
                     button.Click += (s, e) => Call(onAction, control);
                     ribbonBar.Controls.Add(button);
                     buttons.Add(Tuple.Create(button, b, control));
                 }
-                RefreshRibbon(null);
-                Call((string)customUI.Attribute("onLoad"), new RibbonUI(this));
+                RefreshRibbon();
+                Call((string)customUI.Attribute("onLoad"), new RibbonUI());
             }
             timer.Start();
         }
 
-        /// <summary>Asks the ribbon again for the labels and images of all its buttons, or of one.</summary>
-        public void RefreshRibbon(string id)
+        /// <summary>Asks the ribbon for the labels and images of all its buttons.</summary>
+        private void RefreshRibbon()
         {
-            foreach (var t in buttons.Where(t => id == null || t.Item3.Id == id))
+            foreach (var t in buttons)
             {
                 XElement b = t.Item2;
                 t.Item1.Text = (string)b.Attribute("label") ?? Call((string)b.Attribute("getLabel"), t.Item3) as string ?? t.Item3.Id;

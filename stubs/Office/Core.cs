@@ -16,21 +16,15 @@ namespace Microsoft.Office.Core
 
     public interface IRibbonUI
     {
-        void Invalidate();
-        void InvalidateControl(string ControlID);
     }
 
     public interface IRibbonControl
     {
-        string Id { get; }
-        object Context { get; }
-        string Tag { get; }
     }
 
     /// <summary>A task pane as Office's own type; the add-in's panes (Microsoft.Office.Tools.CustomTaskPane) are ones.</summary>
     public interface CustomTaskPane
     {
-        string Title { get; }
         bool Visible { get; set; }
         int Width { get; set; }
     }

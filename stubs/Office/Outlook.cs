@@ -6,18 +6,12 @@
 // The host (or a test) puts mails in view: `new MailItem { ... }`, then
 // ActiveExplorer().ClearSelection() / AddToSelection(mail), or mail.Display() for an inspector.
 using System;
-using System.Collections;
 using System.Collections.Generic;
-using System.Linq;
 using System.Runtime.InteropServices;
 
 namespace Microsoft.Office.Interop.Outlook
 {
-    public enum OlSaveAsType
-    {
-        olTXT = 0, olRTF = 1, olTemplate = 2, olMSG = 3, olDoc = 4, olHTML = 5, olVCard = 6, olVCal = 7, olICal = 8,
-        olMSGUnicode = 9, olMHTML = 10
-    }
+    public enum OlSaveAsType { olMSG = 3 }
 
     public class Application
     {
@@ -40,13 +34,11 @@ namespace Microsoft.Office.Interop.Outlook
         public void ClearSelection() { Selection.Items.Clear(); }
     }
 
-    public class Selection : IEnumerable
+    public class Selection
     {
         internal readonly List<object> Items = new List<object>();
 
         internal Selection() { }
-
-        public int Count { get { return Items.Count; } }
 
         public object this[object Index]
         {
@@ -57,8 +49,6 @@ namespace Microsoft.Office.Interop.Outlook
                 return Items[i - 1];
             }
         }
-
-        public IEnumerator GetEnumerator() { return Items.ToList().GetEnumerator(); }
     }
 
     public class Inspector

@@ -45,9 +45,6 @@ namespace Microsoft.Office.Tools
 
         internal CustomTaskPaneCollection() { }
 
-        public int Count { get { return panes.Count; } }
-        public CustomTaskPane this[int Index] { get { return panes[Index]; } }
-
         public CustomTaskPane Add(UserControl control, string title)
         {
             var pane = new CustomTaskPane(control, title);
@@ -64,8 +61,6 @@ namespace Microsoft.Office.Tools
 
     public class CustomTaskPane : Microsoft.Office.Core.CustomTaskPane
     {
-        private bool visible;
-
         internal CustomTaskPane(UserControl control, string title)
         {
             Control = control;
@@ -76,19 +71,7 @@ namespace Microsoft.Office.Tools
         public UserControl Control { get; private set; }
         public string Title { get; private set; }
         public int Width { get; set; }
-
-        public event EventHandler VisibleChanged;
-
-        public bool Visible
-        {
-            get { return visible; }
-            set
-            {
-                if (visible == value) return;
-                visible = value;
-                VisibleChanged?.Invoke(this, EventArgs.Empty);
-            }
-        }
+        public bool Visible { get; set; }
     }
 }
 

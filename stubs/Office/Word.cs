@@ -4,7 +4,7 @@
 // edits, merge fields whose code is kept apart from their shown text, inline pictures with a Title,
 // custom XML parts, tracked-change count, Open/Save/SaveAs2 to .docx and PDF (WordFile.cs).
 // Optional arguments are plain `object` parameters (a missing one is null or Type.Missing);
-// Range.Collapse also takes `ref object` as the interop assembly declares it.
+// Range.Collapse takes `ref object` as the interop assembly declares it.
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -14,16 +14,11 @@ using Microsoft.Office.Core;
 
 namespace Microsoft.Office.Interop.Word
 {
-    public enum WdSaveFormat
-    {
-        wdFormatDocument = 0, wdFormatTemplate = 1, wdFormatText = 2, wdFormatRTF = 6, wdFormatHTML = 8,
-        wdFormatXMLDocument = 12, wdFormatXMLDocumentMacroEnabled = 13, wdFormatXMLTemplate = 14,
-        wdFormatDocumentDefault = 16, wdFormatPDF = 17, wdFormatXPS = 18, wdFormatOpenDocumentText = 23
-    }
+    public enum WdSaveFormat { wdFormatXMLDocument = 12, wdFormatDocumentDefault = 16, wdFormatPDF = 17 }
 
-    public enum WdUnits { wdCharacter = 1, wdWord = 2, wdSentence = 3, wdParagraph = 4, wdLine = 5, wdStory = 6 }
+    public enum WdUnits { wdCharacter = 1 }
 
-    public enum WdCollapseDirection { wdCollapseEnd = 0, wdCollapseStart = 1 }
+    public enum WdCollapseDirection { wdCollapseEnd = 0 }
 
     public class Application
     {
@@ -56,7 +51,6 @@ namespace Microsoft.Office.Interop.Word
         internal Documents(Application app) { this.app = app; }
 
         public int Count { get { return List.Count; } }
-        public Document this[object Index] { get { return List[Convert.ToInt32(Index) - 1]; } }
         public IEnumerator GetEnumerator() { return List.ToList().GetEnumerator(); }
 
         public Document Add(object Template = null, object NewTemplate = null, object DocumentType = null, object Visible = null)
@@ -197,9 +191,8 @@ namespace Microsoft.Office.Interop.Word
             doc.Track(this);
         }
 
-        public Document Document { get { return Doc; } }
-        public int Start { get { return start; } set { Set(value, Math.Max(value, end)); } }
-        public int End { get { return end; } set { Set(Math.Min(start, value), value); } }
+        public int Start { get { return start; } }
+        public int End { get { return end; } }
 
         /// <summary>Setting the text replaces the range's content; the range then spans the new text.</summary>
         public string Text
@@ -214,9 +207,7 @@ namespace Microsoft.Office.Interop.Word
             }
         }
 
-        public void Collapse(ref object Direction) { Collapse(Direction); }
-
-        public void Collapse(object Direction = null)
+        public void Collapse(ref object Direction)
         {
             if (Application.Given(Direction) && Convert.ToInt32(Direction) == (int)WdCollapseDirection.wdCollapseEnd) Set(end, end);
             else Set(start, start);
@@ -253,9 +244,9 @@ namespace Microsoft.Office.Interop.Word
 
         internal Selection(Document doc) { r = new Range(doc, 0, 0); }
 
-        public int Start { get { return r.Start; } set { SetRange(value, Math.Max(value, r.end)); } }
-        public int End { get { return r.End; } set { SetRange(Math.Min(r.start, value), value); } }
-        public string Text { get { return r.Text; } set { r.Text = value; SetRange(r.start, r.end); } }
+        public int Start { get { return r.Start; } }
+        public int End { get { return r.End; } }
+        public string Text { get { return r.Text; } }
         public Range Range { get { return new Range(r.Doc, r.start, r.end); } }
 
         public void SetRange(int Start, int End)
@@ -304,7 +295,6 @@ namespace Microsoft.Office.Interop.Word
 
         public void InsertBefore(string Text) { r.InsertBefore(Text); }
         public void InsertAfter(string Text) { r.InsertAfter(Text); }
-        public void Collapse(object Direction = null) { r.Collapse(Direction); SetRange(r.start, r.end); }
 
         private static int Characters(object unit, object count)
         {
@@ -333,7 +323,6 @@ namespace Microsoft.Office.Interop.Word
         internal MailMergeFields(Document doc) { this.doc = doc; }
 
         public int Count { get { return List.Count; } }
-        public MailMergeField this[int Index] { get { return List.OrderBy(f => f.Range.start).ElementAt(Index - 1); } }
         public IEnumerator GetEnumerator() { return List.OrderBy(f => f.Range.start).ToList().GetEnumerator(); }
 
         /// <summary>Puts a MERGEFIELD in place of the range; it shows «Name» until its text is edited.</summary>
@@ -378,7 +367,6 @@ namespace Microsoft.Office.Interop.Word
         internal InlineShapes(Document doc) { this.doc = doc; }
 
         public int Count { get { return List.Count; } }
-        public InlineShape this[int Index] { get { return List.OrderBy(s => s.Range.start).ElementAt(Index - 1); } }
         public IEnumerator GetEnumerator() { return List.OrderBy(s => s.Range.start).ToList().GetEnumerator(); }
 
         /// <summary>Embeds the picture in place of Range; without a Range Word puts it at the start of the document.</summary>
