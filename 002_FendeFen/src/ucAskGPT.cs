@@ -120,7 +120,6 @@ namespace FendeFen
         /// <summary>Set by the ribbon once the pane is docked: the connection comes from it.</summary>
         public FendeFenOdvjetnikRibbon Ribbon
         {
-            get { return _ribbon; }
             set
             {
                 _ribbon = value;
