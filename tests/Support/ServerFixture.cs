@@ -35,9 +35,7 @@ namespace Tests
         /// <summary>A running server; pass the DataFolder of a stopped one to start it again with its data.</summary>
         public static StandInServer Start(string dataFolder = null)
         {
-            var server = StandInServer.Start(port, dataFolder ?? Path.Combine(Path.GetTempPath(), "standin-" + Guid.NewGuid().ToString("N")));
-            Point(server.Url);
-            return server;
+            return StandInServer.Start(port, dataFolder ?? Path.Combine(Path.GetTempPath(), "standin-" + Guid.NewGuid().ToString("N")));
         }
 
         private static void Point(string url)
