@@ -38,8 +38,6 @@ namespace OfficeHost
 
     class RibbonControl : IRibbonControl
     {
-        public RibbonControl(string id) { Id = id; }
-        public string Id { get; private set; }
     }
 
     class RibbonUI : IRibbonUI
@@ -60,12 +58,10 @@ namespace OfficeHost
         private readonly Outlook.Application outlook;
         private AddInBase addIn;
         private IRibbonExtensibility ribbon;
-        private XElement customUI;
         private readonly FlowLayoutPanel ribbonBar = new FlowLayoutPanel { Dock = DockStyle.Top, AutoSize = true, WrapContents = true };
         private readonly Panel body = new Panel { Dock = DockStyle.Fill };
         private readonly Timer timer = new Timer { Interval = 300 };
         private readonly Dictionary<CustomTaskPane, Panel> docked = new Dictionary<CustomTaskPane, Panel>();
-        private readonly List<Tuple<Button, XElement, RibbonControl>> buttons = new List<Tuple<Button, XElement, RibbonControl>>();
         private RichTextBox editor;
         private Word.Document shown;
         private bool syncing;
@@ -136,34 +132,22 @@ namespace OfficeHost
             }
             if (ribbon != null)
             {
-                customUI = XDocument.Parse(ribbon.GetCustomUI(mode == "word" ? "Microsoft.Word.Document" : "Microsoft.Outlook.Explorer")).Root;
+                XElement customUI = XDocument.Parse(ribbon.GetCustomUI(mode == "word" ? "Microsoft.Word.Document" : "Microsoft.Outlook.Explorer")).Root;
                 foreach (XElement b in customUI.Descendants().Where(x => x.Name.LocalName == "button"))
                 {
-                    var control = new RibbonControl((string)b.Attribute("id"));
-                    var button = new Button { AutoSize = true, TextImageRelation = TextImageRelation.ImageAboveText, Tag = control.Id };
+                    var control = new RibbonControl();
+                    var button = new Button { AutoSize = true, TextImageRelation = TextImageRelation.ImageAboveText, Text = (string)b.Attribute("label") };
                     string onAction = (string)b.Attribute("onAction");
                     button.Click += (s, e) => Call(onAction, control);
+                    // Both add-ins name each button's picture, which loadImage turns into an IPictureDisp.
+                    object picture = Call((string)customUI.Attribute("loadImage"), (string)b.Attribute("image"));
+                    try { button.Image = picture == null ? null : new Bitmap(Pictures.From(picture), 32, 32); }
+                    catch (Exception) { button.Image = null; }
                     ribbonBar.Controls.Add(button);
-                    buttons.Add(Tuple.Create(button, b, control));
                 }
-                RefreshRibbon();
                 Call((string)customUI.Attribute("onLoad"), new RibbonUI());
             }
             timer.Start();
-        }
-
-        /// <summary>Asks the ribbon for the labels and images of all its buttons.</summary>
-        private void RefreshRibbon()
-        {
-            foreach (var t in buttons)
-            {
-                XElement b = t.Item2;
-                t.Item1.Text = (string)b.Attribute("label") ?? Call((string)b.Attribute("getLabel"), t.Item3) as string ?? t.Item3.Id;
-                object picture = b.Attribute("image") != null ? Call((string)customUI.Attribute("loadImage"), (string)b.Attribute("image"))
-                    : Call((string)b.Attribute("getImage"), t.Item3);
-                try { t.Item1.Image = picture == null ? null : new Bitmap(Pictures.From(picture), 32, 32); }
-                catch (Exception) { t.Item1.Image = null; }
-            }
         }
 
         /// <summary>Calls a ribbon callback by name as Office does; a failure is reported on stderr, as Office shows none.</summary>
