@@ -4,7 +4,7 @@
 // subject, sent time, body and categories that SaveAs writes as an Outlook .msg (through MsgKit)
 // and whose inspector's WordEditor is a Word document of the body (SaveAs2 to PDF).
 // The host (or a test) puts mails in view: `new MailItem { ... }`, then
-// ActiveExplorer().ClearSelection() / AddToSelection(mail), or mail.Display() for an inspector.
+// ActiveExplorer().ClearSelection() / AddToSelection(mail); it opens no mail in a window of its own.
 using System;
 using System.Collections.Generic;
 using System.Runtime.InteropServices;
@@ -15,14 +15,13 @@ namespace Microsoft.Office.Interop.Outlook
 
     public class Application
     {
-        // One Outlook runs per user: every Application reaches the same explorer and inspector.
+        // One Outlook runs per user: every Application reaches the same explorer.
         private static readonly Explorer explorer = new Explorer();
-        internal static Inspector Inspector;
 
         public Explorer ActiveExplorer() { return explorer; }
 
-        /// <summary>The open mail window, or null when none is open.</summary>
-        public Inspector ActiveInspector() { return Inspector; }
+        /// <summary>The open mail window: null, as the host opens no mail in a window of its own.</summary>
+        public Inspector ActiveInspector() { return null; }
     }
 
     public class Explorer
@@ -90,14 +89,11 @@ namespace Microsoft.Office.Interop.Outlook
         public string Subject { get; set; }
         public string Body { get; set; }
         public string Categories { get; set; }
-        public bool Saved { get; private set; }
 
         public Inspector GetInspector { get { return new Inspector(this); } }
 
-        /// <summary>Opens the mail in its own window: it becomes the active inspector.</summary>
-        public void Display(object Modal = null) { Application.Inspector = new Inspector(this); }
-
-        public void Save() { Saved = true; }
+        /// <summary>The mail is held in memory, so what was set on it is kept already.</summary>
+        public void Save() { }
 
         /// <summary>Writes the mail to Path as an Outlook .msg (the type the add-in asks for).</summary>
         public void SaveAs(string Path, object Type = null)
