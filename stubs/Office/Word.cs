@@ -53,7 +53,7 @@ namespace Microsoft.Office.Interop.Word
         public int Count { get { return List.Count; } }
         public IEnumerator GetEnumerator() { return List.ToList().GetEnumerator(); }
 
-        public Document Add(object Template = null, object NewTemplate = null, object DocumentType = null, object Visible = null)
+        public Document Add()
         {
             var doc = new Document(app, "Document" + (++untitled));
             List.Add(doc);
@@ -82,7 +82,7 @@ namespace Microsoft.Office.Interop.Word
 
     public interface _Document
     {
-        void Close(object SaveChanges = null, object OriginalFormat = null, object RouteDocument = null);
+        void Close(object SaveChanges = null);
     }
 
     public class Document : _Document
@@ -143,7 +143,7 @@ namespace Microsoft.Office.Interop.Word
         }
 
         /// <summary>Saves first only when SaveChanges is true or wdSaveChanges (-1); Word would prompt otherwise.</summary>
-        public void Close(object SaveChanges = null, object OriginalFormat = null, object RouteDocument = null)
+        public void Close(object SaveChanges = null)
         {
             if (SaveChanges is bool ? (bool)SaveChanges : Application.Given(SaveChanges) && Convert.ToInt32(SaveChanges) == -1) Save();
             App.Documents.List.Remove(this);
