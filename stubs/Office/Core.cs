@@ -42,7 +42,7 @@ namespace Microsoft.Office.Core
         public CustomXMLPart this[object Index] { get { return Parts[Convert.ToInt32(Index) - 1]; } }
         public IEnumerator GetEnumerator() { return Parts.ToList().GetEnumerator(); }
 
-        public CustomXMLPart Add(string XML = "", object SchemaCollection = null)
+        public CustomXMLPart Add(string XML)
         {
             var part = new CustomXMLPart(owner ?? this, XML);
             (owner ?? this).Parts.Add(part);

@@ -96,7 +96,7 @@ namespace Microsoft.Office.Interop.Outlook
         public void Save() { }
 
         /// <summary>Writes the mail to Path as an Outlook .msg (the type the add-in asks for).</summary>
-        public void SaveAs(string Path, object Type = null)
+        public void SaveAs(string Path, object Type)
         {
             using (var email = new MsgKit.Email(new MsgKit.Sender(SenderEmailAddress, SenderName), Subject))
             {
