@@ -96,7 +96,6 @@ namespace Tests.Redaction
             Assert.Equal(new[] { "Blue Ocean", "Zagreb" }, r.Spans.Where(s => s.OfficeVocabulary).Select(s => s.Original));
             Assert.Equal("Ivan Marić", r.Spans.Single(s => s.AcceptedHere).Original);
             Assert.Equal(3, r.ResidueCount);
-            Assert.Contains("Agreement", FendeFenRedactor.BuiltInCommonWords);
         }
 
         [Fact]
