@@ -126,9 +126,7 @@ namespace FendeFen
 
             // Placeholders in text order: a kept one for its value, else the next number above
             // every number in use.
-            var next = assigned.Values.Concat((options.Roles ?? new Dictionary<string, string>()).Keys)
-                .Select(p => Regex.Match(p ?? "", @"E(\d+)")).Where(m => m.Success)
-                .Select(m => int.Parse(m.Groups[1].Value)).DefaultIfEmpty(0).Max();
+            var next = RedactionLedger.HighestNumber(assigned.Values.Concat((options.Roles ?? new Dictionary<string, string>()).Keys));
             var redacted = new StringBuilder(text.Length);
             var at = 0;
             foreach (var span in result.Spans.Where(s => s.Kind == RedactionSpanKind.Replaced).OrderBy(s => s.Start))

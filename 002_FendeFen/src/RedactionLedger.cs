@@ -271,19 +271,25 @@ namespace FendeFen
 
         private string NextPlaceholder()
         {
-            var max = 0;
             // Scans every entry, including removed ones, so a number is never reused. For example,
             // if E3 and E7 exist, the result is [[E8]].
-            foreach (var e in _history.Concat(_pending))
+            return "[[E" + (HighestNumber(_history.Concat(_pending).Select(e => e.Placeholder)) + 1) + "]]";
+        }
+
+        /// <summary>The highest placeholder number among the given placeholders, or 0.</summary>
+        internal static int HighestNumber(IEnumerable<string> placeholders)
+        {
+            var max = 0;
+            foreach (var placeholder in placeholders)
             {
-                if (string.IsNullOrEmpty(e.Placeholder)) continue;
+                if (string.IsNullOrEmpty(placeholder)) continue;
                 // Any "E" followed by digits anywhere in the placeholder counts toward the
                 // maximum, not only the [[E…]] form.
-                var m = System.Text.RegularExpressions.Regex.Match(e.Placeholder, @"E(\d+)");
+                var m = System.Text.RegularExpressions.Regex.Match(placeholder, @"E(\d+)");
                 int n;
                 if (m.Success && int.TryParse(m.Groups[1].Value, out n)) max = Math.Max(max, n);
             }
-            return "[[E" + (max + 1) + "]]";
+            return max;
         }
     }
 }
