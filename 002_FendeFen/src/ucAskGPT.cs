@@ -319,9 +319,11 @@ namespace FendeFen
 
         private RedactionOptions Options()
         {
+            // A case name taken out of the map in the preview is no longer redacted.
+            var removed = new HashSet<string>(_map.RemovedEntries().Select(e => e.Value), StringComparer.OrdinalIgnoreCase);
             var options = new RedactionOptions
             {
-                Known = _map.ToKnownEntities().Concat(_caseEntities).ToList(),
+                Known = _map.ToKnownEntities().Concat(_caseEntities.Where(k => !removed.Contains(RedactionLedger.Normalise(k.Value)))).ToList(),
                 PlaceholderAssignments = _map.PlaceholderAssignments(),
                 AcceptedHere = _map.AcceptedValues(),
                 Roles = _map.Roles()
@@ -333,11 +335,26 @@ namespace FendeFen
         /// <summary>The active document's text as Word holds it now, redacted with the map's current state.</summary>
         private RedactionResult Redact()
         {
-            string text = FendeFenTextNormaliser.FromWordText(App.ActiveDocument.Content.Text ?? "");
-            _result = FendeFenRedactor.Redact(FendeFenTextNormaliser.Normalise(text, null), Options());
+            string text = FendeFenTextNormaliser.Normalise(FendeFenTextNormaliser.FromWordText(App.ActiveDocument.Content.Text ?? ""), null);
+            _result = Kept(() => FendeFenRedactor.Redact(text, Options()), result => new[] { result });
             // Unredacted, what leaves is the text as it stands; the spans still show what would have gone.
             if (!_setup.Redacting) _result.RedactedText = _result.OriginalText;
             return _result;
+        }
+
+        /// <summary>
+        /// Runs a redaction; a case name that leaves for the first time goes into the map, in the
+        /// order it appears, and the redaction runs again, so the name keeps the ledger's placeholder
+        /// in every later send, file and export of the document.
+        /// </summary>
+        private T Kept<T>(Func<T> redact, Func<T, IEnumerable<RedactionResult>> results)
+        {
+            T redacted = redact();
+            List<string> fresh = results(redacted).SelectMany(r => r.Spans).Where(s => s.Placeholder != null && !_map.Contains(s.EntityKey))
+                .Select(s => s.EntityKey).Distinct(StringComparer.OrdinalIgnoreCase).ToList();
+            foreach (string value in fresh)
+                _map.Add(value, _caseEntities.First(k => string.Equals(RedactionLedger.Normalise(k.Value), value, StringComparison.OrdinalIgnoreCase)).Kind, "case", null);
+            return fresh.Count > 0 ? redact() : redacted;
         }
 
         private string Restore(string text)
@@ -386,11 +403,21 @@ namespace FendeFen
             _matterName = matter.Name;
             ShowState();
             FendeFenOdvjetnikRibbon r = _ribbon;
-            string model = _matterModel;
+            FendeFenRedactionMap map = _map;
+            string model = _matterModel, uuid = _uuid, problem = null;
             var fields = new List<FendeFenMcpChat.MatterFieldNote>();
-            Server(() => FendeFenMcpChat.MatterEntities(r, model, matter.Id, null, fields), found =>
+            Server(() =>
             {
-                if (_matterId != matter.Id) return;
+                List<KnownEntity> found = FendeFenMcpChat.MatterEntities(r, model, matter.Id, null, fields);
+                // The case is stored with the document's map: what the map holds is stored first,
+                // then it is read again with the case, which its next save keeps.
+                if (map.Reconcile(out problem)) map = FendeFenRedactionMap.Load(r, uuid, map.DocumentLabel, model, matter.Id, out problem);
+                return found;
+            }, found =>
+            {
+                if (_matterId != matter.Id || _uuid != uuid) return;
+                _map = map;
+                if (problem != null) Warn(problem);
                 _caseEntities = found;
                 _caseFields = fields;
             });
@@ -419,15 +446,20 @@ namespace FendeFen
             int personaId = persona != null ? persona.Id : 0, matterId = _matterId, chat = _chatId;
             string privacy = ((McpRetention)_privacy.SelectedItem).Key, model = _matterModel ?? "", uuid = _uuid;
             FendeFenOdvjetnikRibbon r = _ribbon;
+            FendeFenRedactionMap map = _map;
+            string unsaved = null;
             _input.Clear();
             Server(() =>
             {
+                // The placeholders that leave now are the map's from now on, so it is stored first.
+                map.Reconcile(out unsaved);
                 if (chat == 0) chat = FendeFenMcpChat.Open(r, model, matterId, uuid, personaId, null, privacy);
                 return current ? FendeFenMcpChat.Send(r, chat, prompt, document, redacting)
                                : FendeFenMcpChat.Send(r, chat, FendeFenChatPayload.Compose(document, prompt, redacting));
             }, refusal =>
             {
                 _chatId = chat;
+                if (unsaved != null) Warn(unsaved);
                 if (refusal != null) Warn("The server did not take the question: " + refusal);
                 else Poll();
             });
@@ -574,11 +606,11 @@ namespace FendeFen
         {
             if (!Current()) return;
             var form = new frmRedactionPreview(Redact(), _map, _vocabulary, Redact, _setup.Redacting, _map.IsPersistent,
-                _caseFields, _files, (document, files) => FendeFenWorkingSet.RedactFiles(document, files.Select(f => f.Extracted.Text), Options()));
+                _caseFields, _files, (document, files) => Kept(() => FendeFenWorkingSet.RedactFiles(document, files.Select(f => f.Extracted.Text), Options()), r => r));
             form.ShowDialog(this);
             FendeFenRedactionMap map = _map;
             FendeFenOfficeVocabulary vocabulary = _vocabulary;
-            if (form.MapChanged) Server(() => { string problem; return map.TrySave(out problem) ? null : problem; }, p => { if (p != null) Warn(p); });
+            if (map.HasUnsavedChanges) Server(() => { string problem; return map.TrySave(out problem) ? null : problem; }, p => { if (p != null) Warn(p); });
             if (form.VocabularyChanged) Server(() => { vocabulary.Reload(); return true; }, _ => { });
             if (form.ResetRequested)
             {

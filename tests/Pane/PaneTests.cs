@@ -256,12 +256,42 @@ namespace Tests
         }
 
         [Fact]
+        public void TheChosenCaseAndItsNamesPlaceholdersStayWithTheDocument()
+        {
+            Dialogs.Reset();
+            using (var server = ServerFixture.Start())
+            {
+                FendeFenOdvjetnikRibbon ribbon = Word(Names + " Marko Horvat testified.", server.Url);
+                ucAskGPT pane = Open(ribbon);
+                ChooseCase(pane, "Novak v. Horvat Gradnja");
+                Ask(pane, "Who sued?");
+                Preview(pane, f =>
+                {
+                    Pick(Field<ListView>(f, "_residueList"), "Marko Horvat");
+                    Click(f, "Redact selection");
+                });
+                Ask(pane, "Who testified?");
+                List<McpChatMessage> sent = FendeFenMcpChat.Poll(ribbon, pane._chatId, 0).Messages;
+                Assert.Contains("It names 2: [[E1]], [[E2]].", sent[1].Text);
+                Assert.Contains("It names 3: [[E1]], [[E2]], [[E3]].", sent[3].Text);
+
+                ribbon.OnExecuteAskAI(null);
+                pane = Open(ribbon);
+                Assert.Equal("Novak v. Horvat Gradnja", pane._case.SelectedItem.ToString());
+                Assert.Contains("Novak v. Horvat Gradnja", pane._summary.Text);
+                Assert.Contains("It names 2: Ana Novak, Horvat Gradnja d.o.o..", pane._chat.PlainTranscript);
+                Assert.Contains("It names 3: Ana Novak, Horvat Gradnja d.o.o., Marko Horvat.", pane._chat.PlainTranscript);
+            }
+        }
+
+        [Fact]
         public void AnUnreachableServerIsSaidPlainlyAndRetryStoresWhatWasDecidedMeanwhile()
         {
             Dialogs.Reset();
             var server = ServerFixture.Start();
-            FendeFenOdvjetnikRibbon ribbon = Word(Names, server.Url);
+            FendeFenOdvjetnikRibbon ribbon = Word(Names + " Marko Horvat testified.", server.Url);
             ucAskGPT pane = Open(ribbon);
+            ChooseCase(pane, "Novak v. Horvat Gradnja");
             server.Stop();
             pane._input.Text = "Hello?";
             Click(pane, pane._send.Text);
@@ -271,18 +301,21 @@ namespace Tests
 
             Preview(pane, f =>
             {
-                Pick(Field<ListView>(f, "_residueList"), "Ana Novak");
+                Pick(Field<ListView>(f, "_residueList"), "Marko Horvat");
                 Click(f, "Redact selection");
             });
             Assert.Contains(Dialogs.Messages, m => m.StartsWith("This applies to the document right now, but it could not be stored"));
 
             using (server = ServerFixture.Start(server.DataFolder))
             {
+                List<KnownEntity> before = pane._caseEntities;
                 Click(pane, "Retry");
-                Until(() => !pane._map.HasUnsavedChanges);
+                Until(() => !pane._map.HasUnsavedChanges && pane._caseEntities != before);
                 Assert.False(pane._problemBar.Visible);
                 string problem;
-                Assert.True(FendeFenRedactionMap.Load(ribbon, pane._uuid, "", null, 0, out problem).Contains("Ana Novak"));
+                Assert.True(FendeFenRedactionMap.Load(ribbon, pane._uuid, "", null, 0, out problem).Contains("Marko Horvat"));
+                Assert.Contains("Novak v. Horvat Gradnja", pane._summary.Text);
+                Preview(pane, f => Assert.StartsWith("[[E1]] sued [[E2]] over the lease. [[E3]] testified.", Field<RichTextBox>(f, "_payload").Text));
             }
         }
 
@@ -329,7 +362,7 @@ namespace Tests
                     };
                     timer.Start();
                     Click(f, "Set role...");
-                    Assert.Contains("Witness [[E1-Witness]]", payload.Text);
+                    Assert.Contains("Witness [[E3-Witness]]", payload.Text);
                     Pick(active, "Marko Babic");
                     Click(f, "Remove selected");
                     Assert.Contains("Witness Marko Babic", payload.Text);
@@ -338,7 +371,7 @@ namespace Tests
                 FendeFenRedactionMap stored = FendeFenRedactionMap.Load(ribbon, uuid, "", null, 0, out problem);
                 Assert.Contains("Marko Babic", stored.RemovedEntries().Select(e => e.Value));
                 Assert.Contains("Petra Ilic", stored.AcceptedValues());
-                Assert.Equal("Witness", stored.Roles()["[[E1]]"]);
+                Assert.Equal("Witness", stored.Roles()["[[E3]]"]);
 
                 Preview(pane, f => Click(f, "Reset Document Redactions"));
                 Until(() => pane._map != null && pane._map.DocumentUuid != uuid);
