@@ -331,13 +331,13 @@ namespace FendeFen
                         System.Type.Missing,
                         System.Type.Missing
                         );
-                }
 
-                // Remember the selected template (id and model) to be used for report generation//
-                document_template_selected_model_dict[Globals.ThisAddIn.Application.ActiveDocument.Name] = _frmOpenTemplate.SelectedTemplateModel;
-                // Documents.Open makes the opened file the active document, so its Name becomes
-                // the key for the template model and id.
-                document_template_selected_id[Globals.ThisAddIn.Application.ActiveDocument.Name] = _frmOpenTemplate.SelectedTempalteId;
+                    // Remember the selected template (id and model) to be used for report generation//
+                    document_template_selected_model_dict[Globals.ThisAddIn.Application.ActiveDocument.Name] = _frmOpenTemplate.SelectedTemplateModel;
+                    // Documents.Open makes the opened file the active document, so its Name becomes
+                    // the key for the template model and id.
+                    document_template_selected_id[Globals.ThisAddIn.Application.ActiveDocument.Name] = _frmOpenTemplate.SelectedTempalteId;
+                }
             }
             if (dr == DialogResult.Yes)
             {
@@ -354,6 +354,9 @@ namespace FendeFen
                 document_template_selected_model_dict.Remove(Globals.ThisAddIn.Application.ActiveDocument.Name);
                 document_template_selected_id.Remove(Globals.ThisAddIn.Application.ActiveDocument.Name);
                 String doc_path = Globals.ThisAddIn.Application.ActiveDocument.Path;
+                // A document never saved has only a title for a name, so it is saved among the
+                // templates, where the upload reads it.
+                if (doc_path == "") currentFullFileName = temp_templates_folder + @"\" + currentFullFileName + ".docx";
                 // Documents that are not already in .docx format are saved as .docx first, so
                 // "Brief.doc" is uploaded as "Brief.docx". Other extensions keep their name but
                 // are saved in the default format.
@@ -382,9 +385,9 @@ namespace FendeFen
                 // reads it.
                 Globals.ThisAddIn.Application.ActiveDocument.Close();
                 // Upload file
-                BelviRix.BelviRix.UploadTemplate(_odoo_db, _odoo_url, _odoo_user, _odoo_token,
+                bool uploaded = BelviRix.BelviRix.UploadTemplate(_odoo_db, _odoo_url, _odoo_user, _odoo_token,
                     "fendefen_dts.fendefen_dt_version", currentFullFileName, _frmOpenTemplate.SelectedTempalteId);
-                MessageBox.Show("Upload Successful", "FendeFen Templates", MessageBoxButtons.OK);
+                MessageBox.Show(uploaded ? "Upload Successful" : "Upload Failed", "FendeFen Templates", MessageBoxButtons.OK);
             }
         }
 
@@ -426,7 +429,7 @@ namespace FendeFen
                     if (Globals.ThisAddIn.Application.ActiveDocument.Path != "")
                     {
                         file_name = Globals.ThisAddIn.Application.ActiveDocument.FullName;
-                        pdf_file_name = Globals.ThisAddIn.Application.ActiveDocument.FullName.Replace(".docx", ".pdf");
+                        pdf_file_name = Path.ChangeExtension(Globals.ThisAddIn.Application.ActiveDocument.FullName, ".pdf");
                     }
                     else
                     {

@@ -202,10 +202,25 @@ namespace Tests
             Dialogs.Handle<frmOpenTemplate>(f => f.buttonUpload.PerformClick());
             ribbon.OnOpenTemplate(null);
 
-            Assert.Equal(new[] { "Upload Successful" }, Dialogs.Messages);
+            // A document never saved goes up from the file its save made; a refused upload says so.
+            foreach (string token in new[] { "office-token", "rotated-token" })
+            {
+                app.Documents.Add();
+                app.Selection.TypeText("A new letter.");
+                Dialogs.Handle<frmOpenTemplate>(f =>
+                {
+                    f.listTemplates.Items.Cast<ListViewItem>().First(i => i.Text == "Engagement letter").Selected = true;
+                    server.Settings["token"] = token;
+                    f.buttonUpload.PerformClick();
+                });
+                ribbon.OnOpenTemplate(null);
+            }
+            server.Settings["token"] = "office-token";
+
+            Assert.Equal(new[] { "Upload Successful", "Upload Successful", "Upload Failed" }, Dialogs.Messages);
             Assert.Equal(0, app.Documents.Count);
             var template = BelviRix.BelviRix.GetTemplates("fendefen_dts.fendefen_dt", "office", server.Url, "2", "office-token").Single(t => t.id == "1");
-            Assert.Equal(3, template.templateVersions.Count);
+            Assert.Equal(4, template.templateVersions.Count);
         }
 
         [Fact]
@@ -214,18 +229,18 @@ namespace Tests
             string listed = null;
             Dialogs.Handle<frmOpenTemplate>(f =>
             {
-                f.textBoxNewName.Text = "Lease agreement";
-                f.textBoxNewDescription.Text = "Flat lease";
+                f.textBoxNewName.Text = "Lease \"Riva 7\"";
+                f.textBoxNewDescription.Text = "Flat lease, \"as is\"";
                 f.comboBoxNewModel.SelectedItem = f.comboBoxNewModel.Items.Cast<string>().Single(m => m.EndsWith("(res.partner)"));
                 f.buttonCreate.PerformClick();
-                listed = string.Join("|", f.listTemplates.SelectedItems.Cast<ListViewItem>().Single().SubItems.Cast<ListViewItem.ListViewSubItem>().Select(s => s.Text));
+                listed = string.Join("|", f.listTemplates.SelectedItems.Cast<ListViewItem>().SelectMany(i => i.SubItems.Cast<ListViewItem.ListViewSubItem>()).Select(s => s.Text));
                 f.DialogResult = DialogResult.Cancel;
             });
             ribbon.OnOpenTemplate(null);
 
-            Assert.Equal("Lease agreement|res.partner|Flat lease", listed);
+            Assert.Equal("Lease \"Riva 7\"|res.partner|Flat lease, \"as is\"", listed);
             Assert.Contains(BelviRix.BelviRix.GetTemplates("fendefen_dts.fendefen_dt", "office", server.Url, "2", "office-token"),
-                t => t.templateName == "Lease agreement" && t.templateModel == "res.partner");
+                t => t.templateName == "Lease \"Riva 7\"" && t.templateModel == "res.partner");
         }
 
         [Fact]
@@ -270,6 +285,23 @@ namespace Tests
             Assert.Equal("en", (string)request["lang"]);
             Assert.Equal("ana.novak@example.com", (string)request["fields"]["static|signature1"]);
             Assert.Equal("info@horvat-gradnja.example", (string)request["fields"]["static|signature2"]);
+        }
+
+        [Fact]
+        public void SendingASavedDocForSignatureKeepsItAndSendsThePdfBesideIt()
+        {
+            string folder = Path.Combine(Path.GetTempPath(), "sign-" + Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(folder);
+            app.Documents.Add();
+            app.Selection.TypeText("The parties agree.");
+            app.ActiveDocument.SaveAs2(Path.Combine(folder, "Brief.doc"));
+            Dialogs.Handle<frmExecuteSign>(f => { f.textBoxSignature1Receiver.Text = "ana.novak@example.com"; f.buttonOk.PerformClick(); });
+            ribbon.OnExecuteSign(null);
+
+            Assert.Equal(new[] { "Brief.doc", "Brief.pdf" }, Directory.GetFiles(folder).Select(Path.GetFileName).OrderBy(n => n));
+            Assert.StartsWith("PK", File.ReadAllText(Path.Combine(folder, "Brief.doc")));
+            Assert.Equal(new[] { "Brief.doc", "Brief.pdf", "request.json" },
+                Directory.GetFiles(Path.Combine(server.DataFolder, "signatures", "1")).Select(Path.GetFileName).OrderBy(n => n));
         }
     }
 }

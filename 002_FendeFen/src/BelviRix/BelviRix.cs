@@ -140,7 +140,8 @@ public static List< (string Model, string Name) > GetModels(string database, str
 /// <returns>true if the template was created</returns>
 public static bool CreateTemplate(String templateName, String templateDescription, String templateModel, String templateModelGeneric, string database, string serverURL, string userid, string token)
 {
-	string jsonRequest = "\"fendefen_dts.fendefen_dt\", \"create\", {\"description\": \"" + templateDescription + "\", \"name\": \"" + templateName + "\", \"template_model\": \"" + templateModel + "\", \"template_model_generic\": \"" + templateModelGeneric + "\"}]}}";
+	// Each value goes in as a JSON string, so a quote, backslash or line break in a name stays text.
+	string jsonRequest = "\"fendefen_dts.fendefen_dt\", \"create\", {\"description\": " + JsonConvert.ToString(templateDescription) + ", \"name\": " + JsonConvert.ToString(templateName) + ", \"template_model\": " + JsonConvert.ToString(templateModel) + ", \"template_model_generic\": " + JsonConvert.ToString(templateModelGeneric) + "}]}}";
 	List< (string, string) > results = new List< (string, string) >();
 	try
 	{
@@ -170,7 +171,11 @@ public static List<(string fieldName, string fieldCaption, string fieldType, str
 		foreach (JToken item in ExecuteCommand(database, serverURL, userid, token, jsonRequest).Children())
 		{
 			string fieldName = ((dynamic)item).Name;
-			string fieldCaption = ((item.Children()["string"]).Single()).ToString();
+			string fieldCaption = fieldName;
+			if (item.Children()["string"].Any())
+			{
+				fieldCaption = ((item.Children()["string"]).Single()).ToString();
+			}
 			string fieldType = "";
 			if (item.Children()["type"].Any())
 			{
@@ -216,7 +221,7 @@ public static List<(string id, string templateName, string templateModel, string
 			string templateModel = jout.Value<string>("template_model");
 			string templateModelGeneric = jout.Value<string>("template_model_generic");
 			if (templateModel == "generic") { templateModel = templateModelGeneric; }
-			string templateDescription = jout.Value<string>("description").Replace("<p>", "").Replace("</p>", "").Replace("<br/>", ". ").Replace("<br>", ". ");
+			string templateDescription = (jout.Value<string>("description") ?? "").Replace("<p>", "").Replace("</p>", "").Replace("<br/>", ". ").Replace("<br>", ". ");
 			List<string> templateVersions = new List<string>();
 			foreach (JToken version in jout["version_ids"].Children())
 			{
@@ -330,7 +335,7 @@ private static JObject RequestJSON(string server, string command, string jsonReq
 /// <returns></returns>
 private static string RequestBase64(string server, string command, string jsonRequestBody, HttpMethod method)
 {
-	return RequestResponse(server, command, jsonRequestBody, method).Content.ToString();
+	return RequestResponse(server, command, jsonRequestBody, method).Content.ReadAsStringAsync().Result;
 }
 
 private static System.Net.Http.HttpResponseMessage RequestResponse(string server, string command, string jsonRequestBody, HttpMethod method)
@@ -430,7 +435,8 @@ public static bool UploadTemplate(string database, string serverURL, string user
 	dynamic jout = RequestJSON(serverURL, "jsonrpc", jsonRequest, HttpMethod.Post);
 	dynamic results = jout.result;
 
-	return true;
+	// A server that refuses the version answers with an error and no result.
+	return results != null;
 }
 
 /// <summary>
@@ -635,7 +641,8 @@ public static string UploadFile(string accessToken, string rootDrive, string roo
 	form.Add(content, uploadedFilename);
 	content.Headers.ContentType = new MediaTypeHeaderValue("text/plain");
 
-	var response = httpClient.PutAsync(AZURE_REQ_URL + "drives/" + rootDrive + "/items/" + rootFolderID + ":/" + uploadedFilename + ":/content", content).Result;
+	var response = httpClient.PutAsync(AZURE_REQ_URL + "drives/" + rootDrive + "/items/" + rootFolderID + ":/" + Uri.EscapeDataString(uploadedFilename) + ":/content", content).Result;
+	fs.Dispose();
 	if (response.StatusCode == System.Net.HttpStatusCode.Created || (response.StatusCode == System.Net.HttpStatusCode.OK))
 	{
 		dynamic results = JsonConvert.DeserializeObject(response.Content.ReadAsStringAsync().Result);
