@@ -244,6 +244,8 @@ namespace FendeFen
 
             Locked(path, existing =>
             {
+                // A retried write runs this again, so only the last run's words are listed.
+                added.Clear();
                 var root = existing.Length == 0 ? new JObject() : Parse(existing, path);
                 var words2 = (root["words"] as JArray) ?? new JArray();
                 // Matched ignoring case against what the file holds now, under the lock, so a word
@@ -281,6 +283,7 @@ namespace FendeFen
             if (wanted.Count == 0 || !File.Exists(path)) return removed;
             Locked(path, existing =>
             {
+                removed.Clear();
                 var root = existing.Length == 0 ? new JObject() : Parse(existing, path);
                 var kept = new JArray();
                 foreach (JToken w in (root["words"] as JArray) ?? new JArray())
@@ -371,10 +374,13 @@ namespace FendeFen
                         // No BOM is written. Because the reader detects encoding, a BOM left by
                         // another editor is still read correctly.
                         var bytes = new UTF8Encoding(false).GetBytes(result);
-                        // Truncated first, so a result shorter than the old content leaves no
-                        // stale tail.
-                        file.SetLength(0);
+                        // Written over the old content, then cut to its length, so a result
+                        // shorter than the old content leaves no stale tail. A write that fails
+                        // leaves the old content, or a file that no longer parses, never an empty
+                        // file that the retry would take for a new one.
+                        file.Position = 0;
                         file.Write(bytes, 0, bytes.Length);
+                        file.SetLength(bytes.Length);
                         file.Flush(true);
                     }
                     return;

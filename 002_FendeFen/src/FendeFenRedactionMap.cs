@@ -170,7 +170,10 @@ namespace FendeFen
             }
             catch (Exception ex)
             {
+                // No ledger to read or write: decisions are held for this session, and a save
+                // says so rather than reporting them kept.
                 problem = ex.Message;
+                map.HistoryKnown = false;
                 return map;
             }
             // When the document's own ledger cannot be read, the shared names are not merged
@@ -399,7 +402,7 @@ namespace FendeFen
             problem = null;
             // Nothing pending means nothing to write, even when the history is unknown.
             if (!Ledger.HasUnsavedChanges) return true;
-            if (!IsPersistent)
+            if (!IsPersistent && HistoryKnown)
             {
                 // No document open, so there is nowhere to save to — not an error for review.
                 Ledger.MarkSaved();

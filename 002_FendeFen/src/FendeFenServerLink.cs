@@ -90,14 +90,15 @@ namespace FendeFen
                     true, error);
             }
             // A NullReferenceException or a JsonReaderException means something
-            // other than the server answered, such as an HTML page.
+            // other than the server answered, such as an HTML page. It was reached, so this
+            // is not offline and starts no backoff.
             if (inner is NullReferenceException || inner is Newtonsoft.Json.JsonReaderException)
             {
-                NoteUnreachable();
+                NoteReachable();
                 return new FendeFenServerException(
                     Where(ribbon) + " answered, but not as an FendeFen server. "
                         + "Check the server address in the add-in configuration.",
-                    true, error);
+                    false, error);
             }
             // Only this path leaves the backoff untouched: the server answered and refused, so the
             // next call may go through.

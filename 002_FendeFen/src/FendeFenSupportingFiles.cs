@@ -55,6 +55,7 @@ namespace FendeFen
             // The language is copied before the worker starts, so a change made while it runs does
             // not affect this read.
             string language = OcrLanguage;
+            string documentId = DocumentId;
 
             ExtractedText extracted;
             try
@@ -73,6 +74,9 @@ namespace FendeFen
                 extracted.Warnings.Add("'" + extracted.FileName + "' could not be read (" + ex.Message + "). Nothing from it will be sent.");
             }
 
+            // The list may have moved to another document, or taken the same path from another
+            // add, while this one was being read; then this read adds nothing.
+            if (!string.Equals(documentId, DocumentId, System.StringComparison.Ordinal) || Contains(full)) return null;
             var file = new SupportingFile { Path = full, Extracted = extracted };
             Files.Add(file);
             return file;

@@ -61,8 +61,9 @@ namespace FendeFen
                 var item = token as JObject;
                 if (item == null) { continue; }
                 Version version;
-                string text = ((string)item["plugin_version"] ?? "").Trim();
-                string msi = ((string)item["msi"] ?? "").Trim();
+                // A field that holds an object or array instead of text reads as missing.
+                string text = ((string)(item["plugin_version"] as JValue) ?? "").Trim();
+                string msi = ((string)(item["msi"] as JValue) ?? "").Trim();
                 // An entry needs both a parseable version and an installer name; otherwise it is
                 // skipped.
                 if (!Version.TryParse(text, out version) || msi.Length == 0) { continue; }
@@ -75,7 +76,7 @@ namespace FendeFen
                 releases.Add(new UpdateRelease
                 {
                     Version = version, VersionText = text, RequiresApi = requiresApi,
-                    Msi = msi, Notes = ((string)item["notes"] ?? "").Trim(), Withdrawn = withdrawn
+                    Msi = msi, Notes = ((string)(item["notes"] as JValue) ?? "").Trim(), Withdrawn = withdrawn
                 });
             }
 

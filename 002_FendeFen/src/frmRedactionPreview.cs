@@ -24,6 +24,8 @@ namespace FendeFen
         private bool _redacting;
         private List<SupportingFile> _sentFiles = new List<SupportingFile>();
         private List<RedactionResult> _fileResults = new List<RedactionResult>();
+        // Why the supporting files could not be redacted, or null: the status line keeps showing it.
+        private string _filesProblem;
         private TabPage _filesPage;
         private ListView _filesList;
         private RichTextBox _fileView;
@@ -66,6 +68,7 @@ namespace FendeFen
             // Sendable() decides what goes out. Its order is the order the attachments are
             // numbered in, and _fileResults is later read by that same index.
             _sentFiles = HasSupporting ? _supporting.Sendable() : new List<SupportingFile>();
+            _filesProblem = null;
             try
             {
                 // Every file is redacted against the document's own result, so the
@@ -80,7 +83,8 @@ namespace FendeFen
                 _fileResults = new List<RedactionResult>();
                 // _filesStatus is null until the files tab is built, which only happens when
                 // HasSupporting is true.
-                if (_filesStatus != null) _filesStatus.Text = "Supporting files could not be redacted: " + ex.Message;
+                _filesProblem = "Supporting files could not be redacted: " + ex.Message;
+                if (_filesStatus != null) _filesStatus.Text = _filesProblem;
             }
         }
 
@@ -282,12 +286,12 @@ namespace FendeFen
             }
             _filesList.EndUpdate();
             // While AddFiles is running, the status line shows read progress, and this summary
-            // must not overwrite it.
+            // must not overwrite it, nor a redaction that failed.
             if (!_adding)
-                _filesStatus.Text = _supporting == null || _supporting.Files.Count == 0
+                _filesStatus.Text = _filesProblem ?? (_supporting == null || _supporting.Files.Count == 0
                     ? "No supporting files."
                     : string.Format("{0} file(s), {1} will be sent, {2} unanswered residue in them.",
-                        _supporting.Files.Count, _sentFiles.Count, inFiles);
+                        _supporting.Files.Count, _sentFiles.Count, inFiles));
             ShowSelectedFile();
         }
 
@@ -452,6 +456,7 @@ namespace FendeFen
             // returns a subset of Files, so this value is never negative.
             int unsent = _supporting == null ? 0 : _supporting.Files.Count - _sentFiles.Count;
             var warnings = FendeFenExportFlow.Warnings(plan, version, _result, _fileResults, _redacting, unsent);
+            if (_filesProblem != null && !version) warnings.Add(_filesProblem + " The supporting files are NOT included.");
             if (warnings.Count > 0 && MessageBox.Show(this, string.Join(NL + NL, warnings) + NL + NL + "Export anyway?",
                     "Before exporting", MessageBoxButtons.OKCancel, MessageBoxIcon.Warning) != DialogResult.OK) return;
 
@@ -464,7 +469,8 @@ namespace FendeFen
             }
 
             // The prompt goes on the clipboard, ready to paste onto the uploaded document.
-            try { Clipboard.SetText(outcome.Prompt); } catch (Exception) { }
+            try { Clipboard.SetText(outcome.Prompt); }
+            catch (Exception ex) { outcome.Problem = (outcome.Problem == null ? "" : outcome.Problem + NL + NL) + "The prompt could NOT be put on the clipboard (" + ex.Message + ")."; }
 
             string how = outcome.IsVersion
                 ? "1. Upload \"01 Document.txt\" from that folder into the SAME AI chat." + NL
@@ -1126,7 +1132,7 @@ namespace FendeFen
 
         private IEnumerable<string> SelectedResidueText()
         {
-            return _residueList.SelectedItems.Cast<ListViewItem>().Select(i => i.Text.Trim());
+            return _residueList.SelectedItems.Cast<ListViewItem>().Where(i => i.Tag == null).Select(i => i.Text.Trim());
         }
 
         private void AcceptSelected()
@@ -1374,14 +1380,14 @@ namespace FendeFen
                 }
             }
             // The placeholder row is inserted so the list is never blank. Its text is not a span,
-            // but its Text would still feed Redact selection if it were chosen.
+            // so its Tag keeps it out of what the residue buttons act on.
             if (_residueList.Items.Count == 0)
             {
                 var done = new ListViewItem(new[]
                 {
                     Total(r => r.AcceptedCount) > 0 ? "Everything entity-shaped here has been answered." : "Nothing entity-shaped survived redaction.",
                     "still not a guarantee - only 'no evidence of leakage'", "", ""
-                });
+                }) { Tag = "summary" };
                 _residueList.Items.Insert(0, done);
             }
             _residueList.EndUpdate();

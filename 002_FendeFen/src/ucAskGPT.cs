@@ -648,7 +648,8 @@ namespace FendeFen
             ExportOutcome outcome;
             try { outcome = FendeFenExportFlow.Write(plan, version, document, attachments, _setup.Redacting, DateTime.Now); }
             catch (Exception ex) { Warn("The export could not be written: " + ex.Message); return; }
-            try { Clipboard.SetText(outcome.Prompt); } catch (Exception) { }
+            try { Clipboard.SetText(outcome.Prompt); }
+            catch (Exception ex) { outcome.Problem = (outcome.Problem == null ? "" : outcome.Problem + " ") + "The prompt could NOT be put on the clipboard (" + ex.Message + ")."; }
             _chat.Append(new ChatTurn { Kind = ChatTurnKind.Assistant, Who = "FendeFen",
                 Plain = (outcome.IsVersion ? "Version " + outcome.Version + " written to " : "Exported to ") + outcome.Folder
                     + ". Upload " + (outcome.IsVersion ? "\"01 Document.txt\" into the SAME AI chat" : "every file in it to a NEW AI chat")

@@ -106,5 +106,17 @@ namespace Tests
             Assert.Contains("no OCR language 'hr' is installed", warning);
             Assert.Empty(files.Sendable());
         }
+
+        [Fact]
+        public async Task AReadEndingAfterTheListMovedToAnotherDocumentAddsNothingThere()
+        {
+            var files = new FendeFenSupportingFiles { OcrLanguage = "en" };
+            files.BelongTo("first");
+            Task<SupportingFile> reading = files.AddAsync(Save("moved.png", Typed(800, 200, false)));
+            files.BelongTo("second");
+
+            Assert.Null(await reading);
+            Assert.Empty(files.Files);
+        }
     }
 }
