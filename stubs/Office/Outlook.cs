@@ -4,7 +4,7 @@
 // subject, sent time, body and categories that SaveAs writes as an Outlook .msg (through MsgKit)
 // and whose inspector's WordEditor is a Word document of the body (SaveAs2 to PDF).
 // The host (or a test) puts mails in view: `new MailItem { ... }`, then
-// ActiveExplorer().ClearSelection() / AddToSelection(mail); it opens no mail in a window of its own.
+// ActiveExplorer().ClearSelection() / AddToSelection(mail), or opens one in a mail window with Display().
 using System;
 using System.Collections.Generic;
 using System.Runtime.InteropServices;
@@ -17,11 +17,12 @@ namespace Microsoft.Office.Interop.Outlook
     {
         // One Outlook runs per user: every Application reaches the same explorer.
         private static readonly Explorer explorer = new Explorer();
+        internal static Inspector inspector;
 
         public Explorer ActiveExplorer() { return explorer; }
 
-        /// <summary>The open mail window: null, as the host opens no mail in a window of its own.</summary>
-        public Inspector ActiveInspector() { return null; }
+        /// <summary>The mail window opened last by Display, or null while none is open.</summary>
+        public Inspector ActiveInspector() { return inspector; }
     }
 
     public class Explorer
@@ -38,6 +39,8 @@ namespace Microsoft.Office.Interop.Outlook
         internal readonly List<object> Items = new List<object>();
 
         internal Selection() { }
+
+        public int Count { get { return Items.Count; } }
 
         public object this[object Index]
         {
@@ -91,6 +94,9 @@ namespace Microsoft.Office.Interop.Outlook
         public string Categories { get; set; }
 
         public Inspector GetInspector { get { return new Inspector(this); } }
+
+        /// <summary>Opens the mail in a window of its own, which becomes the active inspector.</summary>
+        public void Display() { Application.inspector = new Inspector(this); }
 
         /// <summary>The mail is held in memory, so what was set on it is kept already.</summary>
         public void Save() { }

@@ -4,6 +4,8 @@ using System.IO;
 using System.Linq;
 using System.Windows.Forms;
 using System.Xml.Linq;
+using Newtonsoft.Json;
+using Newtonsoft.Json.Linq;
 using PelviFen;
 using SydaVik;
 using Xunit;
@@ -114,16 +116,40 @@ namespace Tests
                 Assert.Equal(new[] { "2026-05-04 14-30-00 - Ana Novak - Site visit.msg", "2026-05-04 14-30-00 - Ana Novak - Site visit.pdf" },
                     Directory.GetFiles(emails).Select(Path.GetFileName).OrderBy(n => n));
                 Assert.Equal("archived", mail.Categories);
+
+                // By the next tracking the access token kept from this one has expired.
+                server.Stop();
+                string state = Path.Combine(server.DataFolder, "state.json");
+                var saved = JsonConvert.DeserializeObject<JObject>(File.ReadAllText(state), new JsonSerializerSettings { DateParseHandling = DateParseHandling.None });
+                saved["access_tokens"] = new JArray();
+                File.WriteAllText(state, saved.ToString());
+                using (ServerFixture.Start(server.DataFolder))
+                {
+                    explorer.ClearSelection();
+                    explorer.AddToSelection(new Outlook.MailItem { SenderName = "Ana Novak", Subject = "Site visit moved", SentOn = new DateTime(2026, 5, 5, 9, 0, 0) });
+                    ribbon.TrackEmailToProject("1");
+                }
+                Assert.Equal(new[] { "Success!", "Success!" }, Dialogs.Messages);
+                Assert.Contains("2026-05-05 09-00-00 - Ana Novak - Site visit moved.msg", Directory.GetFiles(emails).Select(Path.GetFileName));
             }
         }
 
         [Fact]
-        public void TrackingWithNoMailSelectedShowsTheError()
+        public void TrackingWithNoMailSelectedShowsTheErrorOrFilesTheMailOpenInItsWindow()
         {
             new Outlook.Application().ActiveExplorer().ClearSelection();
             Dialogs.Reset();
             Start().TrackEmailToProject("1");
-            Assert.Equal(new[] { "Array index out of bounds." }, Dialogs.Messages);
+            Assert.StartsWith("Object reference not set", Assert.Single(Dialogs.Messages));
+
+            using (var server = ServerFixture.Start())
+            {
+                Configure(server.Url, "office-token", false);
+                new Outlook.MailItem { SenderName = "Ivan Petrovic", Subject = "Contract draft", SentOn = new DateTime(2026, 6, 1, 8, 15, 0) }.Display();
+                Start().TrackEmailToProject("2");
+                Assert.Equal("Success!", Dialogs.Messages.Last());
+                Assert.True(File.Exists(Path.Combine(server.DataFolder, "drive", "OFFICE1", "Petrovic-employment", "Emails", "2026-06-01 08-15-00 - Ivan Petrovic - Contract draft.msg")));
+            }
         }
 
         [Fact]

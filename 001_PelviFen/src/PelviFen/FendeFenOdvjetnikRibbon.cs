@@ -81,12 +81,13 @@ namespace PelviFen
                 MailItem mailItem = null;
 
                 // The explorer selection takes precedence over an open inspector; Selection is
-                // 1-based in Outlook, so [1] is the first selected item.
-                if (outlook.ActiveExplorer().Selection[1] is MailItem)
+                // 1-based in Outlook, so [1] is the first selected item. With nothing selected, or
+                // no mail selected, the mail open in the inspector is tracked.
+                if (outlook.ActiveExplorer().Selection.Count > 0 && outlook.ActiveExplorer().Selection[1] is MailItem)
                 {
                     mailItem = outlook.ActiveExplorer().Selection[1] as MailItem;
                 }
-                else if (inspector.CurrentItem is MailItem)
+                else if (inspector != null && inspector.CurrentItem is MailItem)
                 {
                     mailItem = inspector.CurrentItem as MailItem;
                 }
@@ -131,7 +132,9 @@ namespace PelviFen
                     }
                 }
 
-                // obtain the OD destination
+                // obtain the OD destination, with a fresh access token: the one kept from an
+                // earlier tracking expires in a long Outlook session
+                onedrive_access_token = null;
                 this.InitializeOdooOneDriveConnection();
 
                 string destination_folder_id = "";

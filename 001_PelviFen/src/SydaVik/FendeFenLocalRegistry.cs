@@ -89,9 +89,9 @@ namespace SydaVik
                     return defaultValue;
                 }
 
-                bool result = defaultValue;
-                bool.TryParse(value.ToString(), out result);
-                return result;
+                // A stored text that is not a boolean gives defaultValue.
+                bool result;
+                return bool.TryParse(value.ToString(), out result) ? result : defaultValue;
             }
         }
     }
