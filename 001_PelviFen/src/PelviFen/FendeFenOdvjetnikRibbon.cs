@@ -2,13 +2,11 @@
 
 namespace PelviFen
 {
-    using System.Linq;
     using Microsoft.Office.Core;
     using Microsoft.Office.Interop.Outlook;
     using System;
     using SydaVik;
     using System.Windows.Forms;
-    using Microsoft.Win32;
     using System.IO;
     using Newtonsoft.Json.Linq;
 
@@ -40,7 +38,7 @@ namespace PelviFen
         private IRibbonUI ribbon;
 
         /// <summary>
-        /// Display the file manager
+        /// Shows the project selector
         /// </summary>
         /// <param name="control"></param>
         public void OnTrackingClick(IRibbonControl control)
@@ -104,7 +102,7 @@ namespace PelviFen
                 // SentOn is formatted with dashes instead of colons, for example "2023-05-04
                 // 14-30-00", and any character Windows forbids in a file name is replaced by '_',
                 // so subjects like "RE: a/b" still give a valid path.
-                string saveName = RemoveInvalidFilePathCharacters(submitted + " - " + mailItem.SenderName + " - " + mailItem.Subject);
+                string saveName = RemoveInvalidFileNameCharacters(submitted + " - " + mailItem.SenderName + " - " + mailItem.Subject);
                 string asPDF = System.IO.Path.Combine("C:\\FendeFen\\Emails", saveName + ".pdf");
                 string asMSG = System.IO.Path.Combine("C:\\FendeFen\\Emails", saveName + ".msg");
 
@@ -117,10 +115,9 @@ namespace PelviFen
                     if (_email_archive_pdf == true)
                     {
                         // convert email to PDF and ultimately save it as well
-                        object oEMail = (object)mailItem.GetInspector.WordEditor;
                         // The Word editor is used through late binding so SaveAs2 can write a PDF
                         // of the message body as shown in the inspector.
-                        dynamic editor = (dynamic)oEMail; 
+                        dynamic editor = mailItem.GetInspector.WordEditor;
                         editor.SaveAs2(asPDF, Microsoft.Office.Interop.Word.WdSaveFormat.wdFormatPDF);
                     }
                     if (_email_archiving_flag == true)
@@ -192,15 +189,15 @@ namespace PelviFen
             return BelviRix.BelviRix.GetIrConfigParam(_odoo_db, _odoo_url, _odoo_user, _odoo_token, ir_param_name);
         }
 
-        private static string RemoveInvalidFilePathCharacters(string filename)
+        private static string RemoveInvalidFileNameCharacters(string filename)
         {
-            string cleanFilePath = filename;
+            string cleanFileName = filename;
             foreach (char invalidChar in Path.GetInvalidFileNameChars())
             {
-                cleanFilePath = cleanFilePath.Replace(invalidChar, '_');
+                cleanFileName = cleanFileName.Replace(invalidChar, '_');
             }
 
-            return cleanFilePath;
+            return cleanFileName;
         }
 
         private string CreateEmailSaveName(MailItem mailItem)
@@ -313,7 +310,6 @@ namespace PelviFen
         /// <returns>IPictureDisp</returns>
         public stdole.IPictureDisp GetImage(string imageName)
         {
-            Properties.Resources.ResourceManager.GetObject(imageName);
             // A name that is not a Bitmap resource reaches the converter as null.
             return AxHostConverter.ImageToPictureDisp(Properties.Resources.ResourceManager.GetObject(imageName) as System.Drawing.Bitmap);
         }
@@ -324,7 +320,7 @@ namespace PelviFen
         /// <returns></returns>
         internal string GetProjectSearchCommand()
         {
-            return BelviRix.BelviRix.GetProjectSearchCommand(_odoo_db, _odoo_url, _odoo_user, _odoo_token); ;
+            return BelviRix.BelviRix.GetProjectSearchCommand(_odoo_db, _odoo_url, _odoo_user, _odoo_token);
         }
 
         /// <summary>
@@ -344,11 +340,10 @@ namespace PelviFen
         /// <returns></returns>
         internal JToken ExecuteCommand(string command)
         {
-            dynamic resultObject = BelviRix.BelviRix.ExecuteCommand(_odoo_db, _odoo_url, _odoo_user, _odoo_token, command, "execute");
-            return resultObject;
+            return BelviRix.BelviRix.ExecuteCommand(_odoo_db, _odoo_url, _odoo_user, _odoo_token, command, "execute");
         }
+        #endregion
     }
-    #endregion
 
     #pragma warning restore 1591
 }

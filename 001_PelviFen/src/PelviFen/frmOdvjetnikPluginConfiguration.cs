@@ -1,7 +1,6 @@
 using System;
 using System.ComponentModel;
 using System.Drawing;
-using System.Threading.Tasks;
 using System.Windows.Forms;
 
 namespace PelviFen
@@ -32,15 +31,8 @@ namespace PelviFen
                     textBoxToken.Text = "";
                 }
 
-                // Only an exact true checks the box. Any other value leaves it cleared.
-                checkBoxSavePDF.Checked = false;
-                if (curRibbon._email_archive_pdf == true)
-                    checkBoxSavePDF.Checked = true;
-
-                checkBoxArchivingFlag.Checked = false;
-                if (curRibbon._email_archiving_flag == true)
-                    checkBoxArchivingFlag.Checked = true;
-
+                checkBoxSavePDF.Checked = curRibbon._email_archive_pdf;
+                checkBoxArchivingFlag.Checked = curRibbon._email_archiving_flag;
             }
         }
         FendeFenOdvjetnikRibbon curRibbon;
