@@ -142,7 +142,6 @@ public static bool CreateTemplate(String templateName, String templateDescriptio
 {
 	// Each value goes in as a JSON string, so a quote, backslash or line break in a name stays text.
 	string jsonRequest = "\"fendefen_dts.fendefen_dt\", \"create\", {\"description\": " + JsonConvert.ToString(templateDescription) + ", \"name\": " + JsonConvert.ToString(templateName) + ", \"template_model\": " + JsonConvert.ToString(templateModel) + ", \"template_model_generic\": " + JsonConvert.ToString(templateModelGeneric) + "}]}}";
-	List< (string, string) > results = new List< (string, string) >();
 	try
 	{
 		JToken jout = ExecuteCommand(database, serverURL, userid, token, jsonRequest);
@@ -214,16 +213,16 @@ public static List<(string id, string templateName, string templateModel, string
 	var results = new List<(string id, string templateName, string templateModel, string templateDescription, List<string> templateVersions)>();
 	try
 	{
-		foreach (JToken jout in ExecuteCommand(database, serverURL, userid, token, jsonRequest).Children())
+		foreach (JToken template in ExecuteCommand(database, serverURL, userid, token, jsonRequest).Children())
 		{
-			string templateName = jout.Value<string>("name");
-			string id = jout.Value<string>("id");
-			string templateModel = jout.Value<string>("template_model");
-			string templateModelGeneric = jout.Value<string>("template_model_generic");
+			string templateName = template.Value<string>("name");
+			string id = template.Value<string>("id");
+			string templateModel = template.Value<string>("template_model");
+			string templateModelGeneric = template.Value<string>("template_model_generic");
 			if (templateModel == "generic") { templateModel = templateModelGeneric; }
-			string templateDescription = (jout.Value<string>("description") ?? "").Replace("<p>", "").Replace("</p>", "").Replace("<br/>", ". ").Replace("<br>", ". ");
+			string templateDescription = (template.Value<string>("description") ?? "").Replace("<p>", "").Replace("</p>", "").Replace("<br/>", ". ").Replace("<br>", ". ");
 			List<string> templateVersions = new List<string>();
-			foreach (JToken version in jout["version_ids"].Children())
+			foreach (JToken version in template["version_ids"].Children())
 			{
 				templateVersions.Add((version).ToString());
 			}
@@ -263,12 +262,11 @@ public static bool TestConnectionToServer(string database, string serverURL, str
 /// Executes a website request code in JSON format and returns the response as JToken object.
 /// </summary>
 /// <param name="serverURL"></param>
-/// <param name="jsonRequest"></param>
+/// <param name="command"></param>
 /// <returns></returns>
 public static JToken ExecuteCommand(string database, string serverURL, string userid, string token, string command, string execute_method = "execute")
 {
-	String serrMsg = null;
-  return ExecuteCommand(database, serverURL, userid, token, command, execute_method, out serrMsg);
+  return ExecuteCommand(database, serverURL, userid, token, command, execute_method, out _);
 }
 
 
@@ -278,10 +276,10 @@ public static JToken ExecuteCommand(string database, string serverURL, string us
 	jsonRequest += command;
 	serverError = null;
 	var jout = RequestJSON(serverURL, "jsonrpc", jsonRequest, HttpMethod.Post);
-	var token_result = jout["result"];
-	if (token_result != null)
+	var result = jout["result"];
+	if (result != null)
 	{
-		return token_result; // successful result
+		return result; // successful result
 	}
 
 	var error = jout["error"];
@@ -382,8 +380,8 @@ public static string DownloadTemplate(string database, string serverURL, string 
 	dynamic results = jout.result;
 	if (results.Count == 1)
 	{
-		string document_filename = results[0].document;
-		byte[] document = Convert.FromBase64CharArray(document_filename.ToCharArray(), 0, document_filename.Length);
+		string documentBase64 = results[0].document;
+		byte[] document = Convert.FromBase64CharArray(documentBase64.ToCharArray(), 0, documentBase64.Length);
 
 		string fullPathFileName = Path.Combine(fullPath, results[0].document_filename.ToString());
 		if (!IsPathInsideFolder(fullPath, fullPathFileName))
@@ -504,8 +502,8 @@ public static bool SendDocumentForSignature
 	parameters.preview_filename = Path.GetFileName(preview_filename);
 	parameters.insert_signature_datetime = insert_signature_datetime;
 	parameters.signature_datetime_format = signature_datetime_format;
-	if (language.ToLower().Trim() == "english") { language = "en"; };
-	if (language.ToLower().Trim() == "misntech") { language = "mt"; };
+	if (language.ToLower().Trim() == "english") { language = "en"; }
+	if (language.ToLower().Trim() == "misntech") { language = "mt"; }
 	parameters.lang = language;
 
 	parameters.email_template_subject = Signature_RequestEmail_Subject;
@@ -528,9 +526,9 @@ public static bool SendDocumentForSignature
 	parameters.fields = JsonConvert.DeserializeObject(fields);
 	string json_param = JsonConvert.SerializeObject(parameters);
 
-	var results = RequestResponse(creator_url, "/director/sign", json_param, HttpMethod.Post);
+	var response = RequestResponse(creator_url, "/director/sign", json_param, HttpMethod.Post);
 
-	if (results.StatusCode == System.Net.HttpStatusCode.OK)
+	if (response.StatusCode == System.Net.HttpStatusCode.OK)
 	{
 		return true;
 	}
@@ -585,21 +583,21 @@ public static string GetAccessTokenByRefreshToken(string RefreshToken)
 {
 	string svrCredentials = Convert.ToBase64String(Encoding.UTF8.GetBytes(AZURE_CLIENT_ID + ":" + AZURE_CLIENT_SECRET));
 
-	var reqest = new HttpRequestMessage(HttpMethod.Post, AZURE_TOKEN_URL);
-	reqest.Headers.TryAddWithoutValidation("Accept", "application/json");
-	reqest.Headers.TryAddWithoutValidation("Authorization", "Basic " + svrCredentials);
+	var request = new HttpRequestMessage(HttpMethod.Post, AZURE_TOKEN_URL);
+	request.Headers.TryAddWithoutValidation("Accept", "application/json");
+	request.Headers.TryAddWithoutValidation("Authorization", "Basic " + svrCredentials);
 
 	var collection = new List<string>();
 	collection.Add("grant_type=refresh_token");
 	collection.Add("refresh_token=" + RefreshToken);
 
-	reqest.Content = new StringContent(string.Join("&", collection));
-	reqest.Content.Headers.ContentType = MediaTypeHeaderValue.Parse("application/x-www-form-urlencoded");
+	request.Content = new StringContent(string.Join("&", collection));
+	request.Content.Headers.ContentType = MediaTypeHeaderValue.Parse("application/x-www-form-urlencoded");
 
 
 	using (var client = new HttpClient())
 	{
-		using (var response = client.SendAsync(reqest).Result) // using ensures we cleanup our response
+		using (var response = client.SendAsync(request).Result) // using ensures we cleanup our response
 		{
 			dynamic data = JsonConvert.DeserializeObject(response.Content.ReadAsStringAsync().Result);
 			return data["access_token"];
