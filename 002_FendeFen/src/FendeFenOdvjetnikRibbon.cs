@@ -61,7 +61,7 @@ namespace FendeFen
         /// opened and removed when it is re-uploaded.
         /// </summary>
         private Dictionary<string, string> document_template_selected_model_dict = new Dictionary<string, string>();
-        private Dictionary<string, string> document_template_selected_id = new Dictionary<string, string>();
+        private Dictionary<string, string> document_template_selected_id_dict = new Dictionary<string, string>();
 
         #region IRibbonExtensibility Members
 
@@ -149,26 +149,21 @@ namespace FendeFen
 
             if (_odoo_user == "")
             {
-                _odoo_user = "";
                 FendeFenLocalRegistry.StoreInRegistry(FendeFenLocalRegistry.Key_Odoo_User, _odoo_user);
             }
             if (_odoo_db == "")
             {
-                _odoo_db = "";
                 FendeFenLocalRegistry.StoreInRegistry(FendeFenLocalRegistry.Key_Odoo_Database, _odoo_db);
             }
             if (_odoo_url == "")
             {
-                _odoo_url = "";
                 FendeFenLocalRegistry.StoreInRegistry(FendeFenLocalRegistry.Key_Odoo_URL, _odoo_url);
             }
         }
 
         public stdole.IPictureDisp GetImage(string imageName)
         {
-            System.Object obj = global::FendeFen.Properties.Resources.ResourceManager.GetObject(imageName);
-
-            return FendeFenOdvjetnikRibbon.AxHostConverter.ImageToPictureDisp(global::FendeFen.Properties.Resources.ResourceManager.GetObject(imageName) as Bitmap);
+            return AxHostConverter.ImageToPictureDisp(Properties.Resources.ResourceManager.GetObject(imageName) as Bitmap);
         }
         public String GetCustomUI(String ribbonID)
         {
@@ -178,24 +173,24 @@ namespace FendeFen
 
         public string GetCurrentDocumentTemplateModel()
         {
-            System.String srv = "";
+            string model = "";
             // ActiveDocument is only read when a document is open, because Word raises an error
             // when there is none. Lookups are by document Name, not by full path.
             if (Globals.ThisAddIn.Application.Documents.Count > 0 && document_template_selected_model_dict.ContainsKey(Globals.ThisAddIn.Application.ActiveDocument.Name))
             {
-                srv = document_template_selected_model_dict[Globals.ThisAddIn.Application.ActiveDocument.Name];
+                model = document_template_selected_model_dict[Globals.ThisAddIn.Application.ActiveDocument.Name];
             }
-            return srv;
+            return model;
         }
 
         public string GetCurrentDocumentTemplateId()
         {
-            System.String srv = "";
-            if (Globals.ThisAddIn.Application.Documents.Count > 0 && document_template_selected_id.ContainsKey(Globals.ThisAddIn.Application.ActiveDocument.Name))
+            string id = "";
+            if (Globals.ThisAddIn.Application.Documents.Count > 0 && document_template_selected_id_dict.ContainsKey(Globals.ThisAddIn.Application.ActiveDocument.Name))
             {
-                srv = document_template_selected_id[Globals.ThisAddIn.Application.ActiveDocument.Name];
+                id = document_template_selected_id_dict[Globals.ThisAddIn.Application.ActiveDocument.Name];
             }
-            return srv;
+            return id;
         }
 
         public void OnGetFieldsClick(Microsoft.Office.Core.IRibbonControl control)
@@ -216,32 +211,32 @@ namespace FendeFen
                     Microsoft.Office.Interop.Word.Document doc = Globals.ThisAddIn.Application.ActiveDocument;
                     String format_end = "";
                     String format_display = "";
-                    if (_frmFieldSelector.comboBoxFormating.SelectedItem != null && !String.IsNullOrEmpty(_frmFieldSelector.comboBoxFormating.SelectedItem.ToString()))
+                    if (_frmFieldSelector.comboBoxFormatting.SelectedItem != null && !String.IsNullOrEmpty(_frmFieldSelector.comboBoxFormatting.SelectedItem.ToString()))
                     {
-                        format_display = " " + _frmFieldSelector.comboBoxFormating.SelectedItem.ToString();
-                        if (_frmFieldSelector.comboBoxFormating.SelectedItem.ToString() == "UPPERCASE")
+                        format_display = " " + _frmFieldSelector.comboBoxFormatting.SelectedItem.ToString();
+                        if (_frmFieldSelector.comboBoxFormatting.SelectedItem.ToString() == "UPPERCASE")
                         {
                             format_end = "|upper";
                         }
-                        if (_frmFieldSelector.comboBoxFormating.SelectedItem.ToString() == "lowercase")
+                        if (_frmFieldSelector.comboBoxFormatting.SelectedItem.ToString() == "lowercase")
                         {
                             format_end = "|lower";
                         }
-                        if (_frmFieldSelector.comboBoxFormating.SelectedItem.ToString() == "Title Case")
+                        if (_frmFieldSelector.comboBoxFormatting.SelectedItem.ToString() == "Title Case")
                         {
                             format_end = "|title";
                         }
-                        if (_frmFieldSelector.comboBoxFormating.SelectedItem.ToString() == "Cardinal")
+                        if (_frmFieldSelector.comboBoxFormatting.SelectedItem.ToString() == "Cardinal")
                         {
                             format_end = "|cardinal";
                         }
-                        if (_frmFieldSelector.comboBoxFormating.SelectedItem.ToString() == "Ordinal")
+                        if (_frmFieldSelector.comboBoxFormatting.SelectedItem.ToString() == "Ordinal")
                         {
                             format_end = "|ordinal";
                         }
                         // Every combo item starting with "Date Formal" maps to the same suffix,
                         // and the display text is shortened to just " Date Formal".
-                        if (_frmFieldSelector.comboBoxFormating.SelectedItem.ToString().StartsWith("Date Formal"))
+                        if (_frmFieldSelector.comboBoxFormatting.SelectedItem.ToString().StartsWith("Date Formal"))
                         {
                             format_end = "|date_formal";
                             format_display = " Date Formal";
@@ -301,14 +296,13 @@ namespace FendeFen
             DialogResult dr = _frmOpenTemplate.ShowDialog();
             if (dr == DialogResult.OK)
             {
-                //{will open template in editor}//
+                // will open template in editor
                 if (!Directory.Exists(temp_templates_folder))
                 {
                     Directory.CreateDirectory(temp_templates_folder);
                 }
-                string temp_template_path = temp_templates_folder;
                 string selected_template_file = BelviRix.BelviRix.DownloadTemplate(
-                    _odoo_db, _odoo_url, _odoo_user, _odoo_token, "fendefen_dts.fendefen_dt_version", temp_template_path, _frmOpenTemplate.SelectedTemplateVersionId, "");
+                    _odoo_db, _odoo_url, _odoo_user, _odoo_token, "fendefen_dts.fendefen_dt_version", temp_templates_folder, _frmOpenTemplate.SelectedTemplateVersionId, "");
                 // DownloadTemplate returns a path, and the file is opened only if it actually
                 // exists on disk.
                 if (File.Exists(selected_template_file))
@@ -332,27 +326,27 @@ namespace FendeFen
                         System.Type.Missing
                         );
 
-                    // Remember the selected template (id and model) to be used for report generation//
+                    // Remember the selected template (id and model) to be used for report generation
                     document_template_selected_model_dict[Globals.ThisAddIn.Application.ActiveDocument.Name] = _frmOpenTemplate.SelectedTemplateModel;
                     // Documents.Open makes the opened file the active document, so its Name becomes
                     // the key for the template model and id.
-                    document_template_selected_id[Globals.ThisAddIn.Application.ActiveDocument.Name] = _frmOpenTemplate.SelectedTempalteId;
+                    document_template_selected_id_dict[Globals.ThisAddIn.Application.ActiveDocument.Name] = _frmOpenTemplate.SelectedTemplateId;
                 }
             }
             if (dr == DialogResult.Yes)
             {
-                //{will re-upload current template}//
+                // will re-upload current template
                 if (!Directory.Exists(temp_templates_folder))
                 {
                     Directory.CreateDirectory(temp_templates_folder);
                 }
                 // The full name is captured before saving, because the .doc branch below changes
                 // the path that gets uploaded.
-                System.String currentFullFileName = Globals.ThisAddIn.Application.ActiveDocument.FullName;
+                string currentFullFileName = Globals.ThisAddIn.Application.ActiveDocument.FullName;
                 // The mapping is dropped while this document is still active. After Close,
                 // ActiveDocument refers to another document or to none.
                 document_template_selected_model_dict.Remove(Globals.ThisAddIn.Application.ActiveDocument.Name);
-                document_template_selected_id.Remove(Globals.ThisAddIn.Application.ActiveDocument.Name);
+                document_template_selected_id_dict.Remove(Globals.ThisAddIn.Application.ActiveDocument.Name);
                 String doc_path = Globals.ThisAddIn.Application.ActiveDocument.Path;
                 // A document never saved has only a title for a name, so it is saved among the
                 // templates, where the upload reads it.
@@ -386,34 +380,34 @@ namespace FendeFen
                 Globals.ThisAddIn.Application.ActiveDocument.Close();
                 // Upload file
                 bool uploaded = BelviRix.BelviRix.UploadTemplate(_odoo_db, _odoo_url, _odoo_user, _odoo_token,
-                    "fendefen_dts.fendefen_dt_version", currentFullFileName, _frmOpenTemplate.SelectedTempalteId);
+                    "fendefen_dts.fendefen_dt_version", currentFullFileName, _frmOpenTemplate.SelectedTemplateId);
                 MessageBox.Show(uploaded ? "Upload Successful" : "Upload Failed", "FendeFen Templates", MessageBoxButtons.OK);
             }
         }
 
         /// <summary>
-        /// Generate signature
+        /// Sends the active document and a PDF of it for signature
         /// </summary>
         /// <param name="control"></param>
         public void OnExecuteSign(Microsoft.Office.Core.IRibbonControl control)
         {
-            frmExecuteSign _frmExecuteSign = new frmExecuteSign();
+            frmExecuteSign executeSignForm = new frmExecuteSign();
             LoadConfiguration();
             // The form is prefilled from the cached configuration. The insert-date/time flag is
             // re-read from the registry on every call, while the other values are read only while
             // they are still empty.
-            _frmExecuteSign.checkBoxInsertSignatureDateTime.Checked = _Signature_InsertDateTime_Flag;
-            _frmExecuteSign.comboBoxSignatureLang.Text = _Signature_Language;
-            _frmExecuteSign.txtDisclaimer1.Text = _Signature_Disclaimer1;
-            _frmExecuteSign.txtDisclaimer2.Text = _Signature_Disclaimer2;
-            _frmExecuteSign.txtDisclaimer3.Text = _Signature_Disclaimer3;
-            if (_frmExecuteSign.ShowDialog() == DialogResult.OK)
+            executeSignForm.checkBoxInsertSignatureDateTime.Checked = _Signature_InsertDateTime_Flag;
+            executeSignForm.comboBoxSignatureLang.Text = _Signature_Language;
+            executeSignForm.txtDisclaimer1.Text = _Signature_Disclaimer1;
+            executeSignForm.txtDisclaimer2.Text = _Signature_Disclaimer2;
+            executeSignForm.txtDisclaimer3.Text = _Signature_Disclaimer3;
+            if (executeSignForm.ShowDialog() == DialogResult.OK)
             {
-                String signature1_receiver_email = _frmExecuteSign.textBoxSignature1Receiver.Text;
-                String signature2_receiver_email = _frmExecuteSign.textBoxSignature2Receiver.Text;
-                String signature3_receiver_email = _frmExecuteSign.textBoxSignature3Receiver.Text;
-                String signature4_receiver_email = _frmExecuteSign.textBoxSignature4Receiver.Text;
-                String signature_sender_lang = _frmExecuteSign.comboBoxSignatureLang.Text;
+                String signature1_receiver_email = executeSignForm.textBoxSignature1Receiver.Text;
+                String signature2_receiver_email = executeSignForm.textBoxSignature2Receiver.Text;
+                String signature3_receiver_email = executeSignForm.textBoxSignature3Receiver.Text;
+                String signature4_receiver_email = executeSignForm.textBoxSignature4Receiver.Text;
+                String signature_sender_lang = executeSignForm.comboBoxSignatureLang.Text;
 
                 string file_name = "";
                 string pdf_file_name = "";
@@ -444,11 +438,11 @@ namespace FendeFen
                 Globals.ThisAddIn.Application.ActiveDocument.SaveAs2(pdf_file_name, Microsoft.Office.Interop.Word.WdSaveFormat.wdFormatPDF);
                 Globals.ThisAddIn.Application.ActiveDocument.Close();
                 BelviRix.BelviRix.SendDocumentForSignature(FendeFenOdvjetnikRibbon.DOCUMENT_CREATOR_URL, file_name, pdf_file_name, signature_sender_lang,
-                    _frmExecuteSign.checkBoxInsertSignatureDateTime.Checked, _Signature_DateTime_Format,
+                    executeSignForm.checkBoxInsertSignatureDateTime.Checked, _Signature_DateTime_Format,
                     signature1_receiver_email, signature2_receiver_email, signature3_receiver_email, signature4_receiver_email,
                     _Signature_RequestEmail_Subject, _Signature_RequestEmail_Text, _Signature_RequestEmail_Html,
                     _Signature_ConfirmEmail_Subject, _Signature_ConfirmEmail_Text, _Signature_ConfirmEmail_Html,
-                    _frmExecuteSign.txtDisclaimer1.Text, _frmExecuteSign.txtDisclaimer2.Text, _frmExecuteSign.txtDisclaimer3.Text);
+                    executeSignForm.txtDisclaimer1.Text, executeSignForm.txtDisclaimer2.Text, executeSignForm.txtDisclaimer3.Text);
             }
         }
 
@@ -464,18 +458,17 @@ namespace FendeFen
 
         public void OnInsertSignature(Microsoft.Office.Core.IRibbonControl control)
         {
-            frmSignature _frmSignature = new frmSignature();
-            if (_frmSignature.ShowDialog() == DialogResult.OK)
+            frmSignature signatureForm = new frmSignature();
+            if (signatureForm.ShowDialog() == DialogResult.OK)
             {
-                string signatureToInsert = _frmSignature.SelectedSignature;
+                string signatureToInsert = signatureForm.SelectedSignature;
 
                 // Insert static Signature Images
-                Assembly ExecutingAssembly = Assembly.GetExecutingAssembly();
-                string AssemblyPath = ExecutingAssembly.Location;
+                Assembly assembly = Assembly.GetExecutingAssembly();
                 // The signature images are looked up next to the assembly's CodeBase, which is its
                 // load origin. This can differ from Location when the assembly is shadow-copied.
-                Uri codeBaseUrl = new Uri(ExecutingAssembly.CodeBase);
-                string codeBasePath = Path.GetDirectoryName(codeBaseUrl.LocalPath.ToString());
+                Uri codeBaseUrl = new Uri(assembly.CodeBase);
+                string codeBasePath = Path.GetDirectoryName(codeBaseUrl.LocalPath);
                 // A selected signature of "2" loads "signature2.png". The picture is embedded in
                 // the document rather than linked.
                 Microsoft.Office.Interop.Word.InlineShape inlineshape =
@@ -523,9 +516,9 @@ namespace FendeFen
 
                 // The pane width comes from the registry, with a lower bound of 360. A stored
                 // "300" gives 360, and a missing or non-numeric value gives 500.
-                if (Int32.TryParse(
+                if (!Int32.TryParse(
                     SydaVik.FendeFenLocalRegistry.ReadFromRegistry("Addin_Panel_Width"),
-                    out int panelWidth) == false)
+                    out int panelWidth))
                 {
                     panelWidth = 500;
                 }
@@ -547,9 +540,9 @@ namespace FendeFen
 
         public void OnConfigureClick(Microsoft.Office.Core.IRibbonControl control)
         {
-            frmOdvjetnikPluginConfiguration _myform = new frmOdvjetnikPluginConfiguration();
-            _myform.Ribbon = this;
-            _myform.ShowDialog();
+            frmOdvjetnikPluginConfiguration pluginConfigForm = new frmOdvjetnikPluginConfiguration();
+            pluginConfigForm.Ribbon = this;
+            pluginConfigForm.ShowDialog();
         }
         #endregion
 

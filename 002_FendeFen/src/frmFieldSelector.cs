@@ -20,18 +20,18 @@ namespace FendeFen
 
         private readonly FendeFenOdvjetnikRibbon ribbon;
         internal TreeView treeFields;
-        public ComboBox comboBoxFormating;
+        public ComboBox comboBoxFormatting;
         internal ComboBox comboBoxValue;
         private Label labelStatus;
-        private Label labelFormating;
+        private Label labelFormatting;
         private Label labelValue;
         internal Button buttonOk;
 
         // Kept from AfterSelect: the tree's own selection does not outlive the closed dialog under Mono.
-        private Field Selected;
+        private Field selected;
 
-        public string SelectedTechnicalFieldName { get { return Selected == null ? "" : Selected.Name; } }
-        public string SelectedTechnicalFieldDisplayTitle { get { return Selected == null ? "" : Selected.Title; } }
+        public string SelectedTechnicalFieldName { get { return selected == null ? "" : selected.Name; } }
+        public string SelectedTechnicalFieldDisplayTitle { get { return selected == null ? "" : selected.Title; } }
         public string SelectedTechnicalFieldValue { get { return comboBoxValue.Text; } }
 
         public frmFieldSelector(FendeFenOdvjetnikRibbon ribbon)
@@ -47,14 +47,14 @@ namespace FendeFen
             treeFields = new TreeView { Location = new Point(10, 42), Size = new Size(400, 320), HideSelection = false };
             treeFields.BeforeExpand += treeFields_BeforeExpand;
             treeFields.AfterSelect += treeFields_AfterSelect;
-            labelFormating = new Label { Text = "Formatting", Location = new Point(10, 378), Size = new Size(90, 17) };
-            comboBoxFormating = new ComboBox { Location = new Point(105, 375), Size = new Size(305, 21), DropDownStyle = ComboBoxStyle.DropDownList };
-            comboBoxFormating.Items.AddRange(new object[] { "", "UPPERCASE", "lowercase", "Title Case", "Cardinal", "Ordinal", "Date Formal (1. January 2025)" });
+            labelFormatting = new Label { Text = "Formatting", Location = new Point(10, 378), Size = new Size(90, 17) };
+            comboBoxFormatting = new ComboBox { Location = new Point(105, 375), Size = new Size(305, 21), DropDownStyle = ComboBoxStyle.DropDownList };
+            comboBoxFormatting.Items.AddRange(new object[] { "", "UPPERCASE", "lowercase", "Title Case", "Cardinal", "Ordinal", "Date Formal (1. January 2025)" });
             labelValue = new Label { Text = "Value", Location = new Point(10, 378), Size = new Size(90, 17) };
             comboBoxValue = new ComboBox { Location = new Point(105, 375), Size = new Size(305, 21) };
             buttonOk = new Button { Text = "&OK", DialogResult = DialogResult.OK, Location = new Point(254, 435), Size = new Size(75, 23) };
             Button buttonCancel = new Button { Text = "&Cancel", DialogResult = DialogResult.Cancel, Location = new Point(335, 435), Size = new Size(75, 23) };
-            Controls.AddRange(new Control[] { labelStatus, treeFields, labelFormating, comboBoxFormating, labelValue, comboBoxValue, buttonOk, buttonCancel });
+            Controls.AddRange(new Control[] { labelStatus, treeFields, labelFormatting, comboBoxFormatting, labelValue, comboBoxValue, buttonOk, buttonCancel });
             // Focus starts after the tree: a focused tree selects its first field, and no field is a valid answer.
             treeFields.TabIndex = Controls.Count;
             AcceptButton = buttonOk;
@@ -75,12 +75,12 @@ namespace FendeFen
 
         private void SetMode(bool insert)
         {
-            labelFormating.Visible = comboBoxFormating.Visible = insert;
+            labelFormatting.Visible = comboBoxFormatting.Visible = insert;
             labelValue.Visible = comboBoxValue.Visible = !insert;
-            comboBoxFormating.SelectedIndex = -1;
+            comboBoxFormatting.SelectedIndex = -1;
             comboBoxValue.Items.Clear();
             comboBoxValue.Text = "";
-            Selected = null;
+            selected = null;
             // The active document may have changed since the last time, so the list is read anew.
             treeFields.Nodes.Clear();
             string model = ribbon.GetCurrentDocumentTemplateModel();
@@ -128,11 +128,11 @@ namespace FendeFen
         private void treeFields_AfterSelect(object sender, TreeViewEventArgs e)
         {
             // A selection field offers its stored values, e.g. [["draft","Draft"],["paid","Paid"]].
-            Selected = e.Node.Tag as Field;
+            selected = e.Node.Tag as Field;
             comboBoxValue.Items.Clear();
-            if (Selected != null && Selected.Detail.StartsWith("["))
+            if (selected != null && selected.Detail.StartsWith("["))
             {
-                foreach (JToken choice in JArray.Parse(Selected.Detail))
+                foreach (JToken choice in JArray.Parse(selected.Detail))
                 {
                     comboBoxValue.Items.Add(choice[0].ToString());
                 }

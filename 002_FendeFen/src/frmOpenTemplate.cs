@@ -28,7 +28,7 @@ namespace FendeFen
 
         public string SelectedTemplateVersionId { get; private set; } = "";
         public string SelectedTemplateModel { get; private set; } = "";
-        public string SelectedTempalteId { get; private set; } = "";
+        public string SelectedTemplateId { get; private set; } = "";
 
         public frmOpenTemplate(FendeFenOdvjetnikRibbon ribbon)
         {
@@ -122,7 +122,7 @@ namespace FendeFen
                 return;
             }
             var t = Chosen();
-            SelectedTempalteId = t.id;
+            SelectedTemplateId = t.id;
             SelectedTemplateModel = t.templateModel;
             SelectedTemplateVersionId = listVersions.SelectedItem == null ? "" : listVersions.SelectedItem.ToString();
             DialogResult = result;

@@ -163,7 +163,7 @@ namespace Tests
             Dialogs.Handle<frmFieldSelector>(f =>
             {
                 f.treeFields.SelectedNode = Node(f.treeFields.Nodes, "stage");
-                f.comboBoxFormating.SelectedItem = "UPPERCASE";
+                f.comboBoxFormatting.SelectedItem = "UPPERCASE";
                 f.buttonOk.PerformClick();
             });
             ribbon.OnGetFieldsClick(null);
