@@ -10,7 +10,7 @@ using Word = Microsoft.Office.Interop.Word;
 namespace FendeFen
 {
     /// <summary>
-    /// The "FendeFen Work with AI" side pane. It joins the finished parts and holds only what they
+    /// The "FendeFen Work with AI" side pane. It joins the pane's parts and holds only what they
     /// share: the document's identity, its redaction map, the office list, the case and the chat.
     /// Every server call runs on a worker thread and hands its result back to the pane's thread;
     /// Word and the controls are only touched on the pane's own thread.
@@ -279,7 +279,7 @@ namespace FendeFen
                 if (resumed.ChatId != _chatId) { _chat.Clear(); _lastId = 0; ShowDecision(null); ShowSections(new TextSection[0]); }
                 _chatId = resumed.ChatId;
                 Redact();
-                if (history != null) Show(history, _chatId);
+                if (history != null) ShowPoll(history, _chatId);
                 if (mapProblem != null) Warn(mapProblem);
                 ShowState();
             });
@@ -484,7 +484,7 @@ namespace FendeFen
                         poll = FendeFenMcpChat.Poll(r, chat, after);
                         foreach (McpChatMessage m in poll.Messages) after = Math.Max(after, m.Id);
                         McpPollResult shown = poll;
-                        Ui(() => Show(shown, chat));
+                        Ui(() => ShowPoll(shown, chat));
                     } while (poll.IsRunning && !IsDisposed);
                 }
                 catch (Exception ex) { Ui(() => ShowProblem(ex)); }
@@ -492,7 +492,7 @@ namespace FendeFen
             });
         }
 
-        private void Show(McpPollResult poll, int chat)
+        private void ShowPoll(McpPollResult poll, int chat)
         {
             if (chat != _chatId) return;
             string answerHtml = null;
@@ -557,8 +557,7 @@ namespace FendeFen
             _decisions.Controls.Add(new Label { Text = decision.Question, AutoSize = true, MaximumSize = new Size(320, 0) });
             foreach (McpDecisionDraft draft in decision.Drafts)
             {
-                McpDecisionDraft chosen = draft;
-                Button button = Btn(draft.DisplayLabel, (s, e) => Decide(chosen));
+                Button button = Btn(draft.DisplayLabel, (s, e) => Decide(draft));
                 _tips.SetToolTip(button, draft.Rationale);
                 _decisions.Controls.Add(button);
             }
