@@ -22,9 +22,9 @@ namespace FendeFen
         /// Word-wrapped, with no prefix processing so a '&amp;' in an item is drawn
         /// as it is, and no padding because the insets are applied here.
         /// </summary>
-        static readonly TextFormatFlags Layout = TextFormatFlags.NoPrefix
-                                               | TextFormatFlags.WordBreak
-                                               | TextFormatFlags.NoPadding;
+        static readonly TextFormatFlags TextLayout = TextFormatFlags.NoPrefix
+                                                   | TextFormatFlags.WordBreak
+                                                   | TextFormatFlags.NoPadding;
 
         public FendeFenWrappingList()
         {
@@ -42,9 +42,9 @@ namespace FendeFen
         /// </summary>
         int TextWidth
         {
-            // The 6 is PadX on both sides, matching the drawing bounds; the floor of 20 keeps a
+            // PadX on both sides, matching the drawing bounds; the floor of 20 keeps a
             // collapsed or not-yet-laid-out list from measuring at zero or negative width.
-            get { return Math.Max(ClientSize.Width - 6, 20); }
+            get { return Math.Max(ClientSize.Width - 2 * PadX, 20); }
         }
 
         string TextOf(int index)
@@ -58,16 +58,16 @@ namespace FendeFen
         {
             base.OnMeasureItem(e);
             var size = TextRenderer.MeasureText(e.Graphics, TextOf(e.Index), Font,
-                                                new Size(TextWidth, int.MaxValue), Layout);
+                                                new Size(TextWidth, int.MaxValue), TextLayout);
             // Kept at least 1 so MaxLines times it can never be zero.
             int lineHeight = Math.Max(Font.Height, 1);
-            int maxHeight  = lineHeight * MaxLines + 4;
+            int maxHeight  = lineHeight * MaxLines + 2 * PadY;
             // The measured text plus the insets, at least one line high and at
             // most MaxLines lines high.
-            int fits = size.Height + 4;
+            int fits = size.Height + 2 * PadY;
             // With Font.Height 15 and three wrapped lines measured at 45: fits is 49, the floor is
             // 19, the cap is 94, so the item is 49 high.
-            e.ItemHeight = Math.Min(Math.Max(fits, lineHeight + 4), maxHeight);
+            e.ItemHeight = Math.Min(Math.Max(fits, lineHeight + 2 * PadY), maxHeight);
         }
 
         protected override void OnDrawItem(DrawItemEventArgs e)
@@ -83,10 +83,10 @@ namespace FendeFen
                 e.Graphics.FillRectangle(brush, e.Bounds);
 
             // Text that does not fit the item's height ends in an ellipsis.
-            var bounds = new Rectangle(e.Bounds.X + 3, e.Bounds.Y + 2,
-                                       e.Bounds.Width - 6, e.Bounds.Height - 4);
+            var bounds = new Rectangle(e.Bounds.X + PadX, e.Bounds.Y + PadY,
+                                       e.Bounds.Width - 2 * PadX, e.Bounds.Height - 2 * PadY);
             TextRenderer.DrawText(e.Graphics, TextOf(e.Index), Font, bounds, fore,
-                                  Layout | TextFormatFlags.EndEllipsis);
+                                  TextLayout | TextFormatFlags.EndEllipsis);
             e.DrawFocusRectangle();
         }
 

@@ -146,8 +146,8 @@ namespace FendeFen
                 Font = new Font("Segoe UI", 10)
             };
 
-            var fileBar = new Button { Text = "Redact selected text", Dock = DockStyle.Right, Width = 200, Enabled = _map != null };
-            fileBar.Click += (s, e) =>
+            var redactSelected = new Button { Text = "Redact selected text", Dock = DockStyle.Right, Width = 200, Enabled = _map != null };
+            redactSelected.Click += (s, e) =>
             {
                 string value = (_fileView.SelectedText ?? "").Trim();
                 if (value.Length < 2)
@@ -159,7 +159,7 @@ namespace FendeFen
                 AddValues(new[] { value });
             };
             var fileBarPanel = new Panel { Dock = DockStyle.Bottom, Height = 38, Padding = new Padding(4) };
-            fileBarPanel.Controls.Add(fileBar);
+            fileBarPanel.Controls.Add(redactSelected);
 
             var viewArea = new Panel { Dock = DockStyle.Fill };
             viewArea.Controls.Add(_fileView);
@@ -326,20 +326,20 @@ namespace FendeFen
         private void ShowSelectedFile()
         {
             SupportingFile file = SelectedFile();
-            // Paint with a null result clears the box, so a cleared selection leaves no old file
+            // PaintSpans with a null result clears the box, so a cleared selection leaves no old file
             // text on screen.
-            if (file == null) { _fileWarnings.Visible = false; Paint(_fileView, null); return; }
+            if (file == null) { _fileWarnings.Visible = false; PaintSpans(_fileView, null); return; }
 
             _fileWarnings.Visible = file.Extracted.Warnings.Count > 0;
             _fileWarnings.Text = string.Join(Environment.NewLine, file.Extracted.Warnings);
 
             int sentIndex = _sentFiles.IndexOf(file);
             if (sentIndex >= 0 && sentIndex < _fileResults.Count)
-                Paint(_fileView, _fileResults[sentIndex]);
+                PaintSpans(_fileView, _fileResults[sentIndex]);
             else
             {
-                Paint(_fileView, null);
-                // This is set after Paint because Paint has just cleared the box. In this case it
+                PaintSpans(_fileView, null);
+                // This is set after PaintSpans because it has just cleared the box. In this case it
                 // shows a notice instead of the file's text.
                 _fileView.Text = "Nothing from this file will be sent.";
             }
@@ -558,9 +558,9 @@ namespace FendeFen
             {
                 // One place to go from "is everything sanitized?" to a folder the
                 // user can upload from - not two the user has to know separately.
-                var exportTools = new Button { Text = "Export for AI...", Dock = DockStyle.Right, Width = 150 };
-                exportTools.Click += (s, e) => ExportForAi();
-                bar.Controls.Add(exportTools);
+                var exportForAi = new Button { Text = "Export for AI...", Dock = DockStyle.Right, Width = 150 };
+                exportForAi.Click += (s, e) => ExportForAi();
+                bar.Controls.Add(exportForAi);
             }
             bar.Controls.Add(reset);
 
@@ -624,10 +624,10 @@ namespace FendeFen
         private static readonly char[] EdgePunctuation = { '.', ',', ':', ';', '(', ')', '[', ']', '"', '\'', '„', '“', '”', '–', '—', '-', '/', '!', '?' };
         private void PaintCoverage()
         {
-            Paint(_coverage, _result);
+            PaintSpans(_coverage, _result);
         }
 
-        private static void Paint(RichTextBox box, RedactionResult result)
+        private static void PaintSpans(RichTextBox box, RedactionResult result)
         {
             // The caret is saved before Clear so it can be restored afterwards, clamped to the new
             // text length. This keeps the view from jumping to the top on every refresh.
@@ -1145,7 +1145,7 @@ namespace FendeFen
                     MessageBoxButtons.OK, MessageBoxIcon.Information);
                 return;
             }
-            // _map is null whenever the accept button is disabled, and only that button calls this
+            // The accept button is disabled whenever _map is null, and only that button calls this
             // method.
             foreach (string value in values) _map.Accept(value, Environment.UserName);
             Store();
@@ -1211,9 +1211,9 @@ namespace FendeFen
             var stillAmber = new HashSet<string>(_result.Spans
                 .Where(s => s.Kind == RedactionSpanKind.Residue && !s.OfficeVocabulary && !s.AcceptedHere)
                 .Select(s => RedactionLedger.Normalise(s.Original)), StringComparer.OrdinalIgnoreCase);
-            var againstStill = phrases.Select(RedactionLedger.Normalise)
+            var stillFlagged = phrases.Select(RedactionLedger.Normalise)
                 .Where(p => p.Length > 0 && stillAmber.Contains(p)).Distinct(StringComparer.OrdinalIgnoreCase).ToList();
-            if (againstStill.Count == 0) return;
+            if (stillFlagged.Count == 0) return;
 
             // Everything the redactor itself vets as common, plus what the firm has
             // added: the honest question is which words a phrase still depends on,
@@ -1221,14 +1221,14 @@ namespace FendeFen
             var vetted = new HashSet<string>(FendeFenRedactor.BuiltInCommonWords, StringComparer.OrdinalIgnoreCase);
             if (_vocabulary != null)
                 foreach (string word in _vocabulary.Words) vetted.Add(word);
-            var stillNeeded = againstStill
+            var stillNeeded = stillFlagged
                 .SelectMany(p => p.Split(Whitespace, StringSplitOptions.RemoveEmptyEntries))
                 .Select(w => w.Trim(EdgePunctuation))
                 .Where(w => w.Length > 0 && !vetted.Contains(w))
                 .Distinct(StringComparer.OrdinalIgnoreCase).ToList();
 
             MessageBox.Show(this,
-                string.Format("Still flagged:\r\n\r\n    {0}\r\n\r\n{1}", string.Join("\r\n    ", againstStill),
+                string.Format("Still flagged:\r\n\r\n    {0}\r\n\r\n{1}", string.Join("\r\n    ", stillFlagged),
                     stillNeeded.Count > 0
                     ? "A phrase is only greyed once every word in it is ordinary, and the office list does not yet hold: "
                       + string.Join(", ", stillNeeded)
@@ -1401,7 +1401,7 @@ namespace FendeFen
             {
                 // Each placeholder is counted over the document and its sent files, since one
                 // placeholder is shared across all of them.
-                var inDocument = new[] { _result }.Concat(_fileResults).SelectMany(r => r.Spans)
+                var useCounts = new[] { _result }.Concat(_fileResults).SelectMany(r => r.Spans)
                     .Where(s => s.Kind == RedactionSpanKind.Replaced && s.Placeholder != null)
                     .GroupBy(s => s.Placeholder).ToDictionary(g => g.Key, g => g.Count());
                 var unused = new List<ListViewItem>();
@@ -1411,7 +1411,7 @@ namespace FendeFen
                     bool advisory = KnownEntity.IsAdvisoryKind(entry.Kind);
                     // A placeholder that is never replaced gets count 0, and the row is shown
                     // greyed at the bottom as unused.
-                    inDocument.TryGetValue(entry.Placeholder ?? "", out var count);
+                    useCounts.TryGetValue(entry.Placeholder ?? "", out var count);
                     // An advisory entry is never replaced, so there is no
                     // placeholder to explain - the row must not read as if there
                     // were one.
