@@ -331,7 +331,7 @@ html,body{margin:0;padding:0;height:100%;overflow:hidden;background:#fff;
                 if (IsDisposed || !IsHandleCreated) return;
                 // BeginInvoke can still throw if the handle is destroyed between the check and the
                 // call; that case is ignored the same way.
-                BeginInvoke((Delegate)new MethodInvoker(() => work()));
+                BeginInvoke(new MethodInvoker(() => work()));
             }
             catch (InvalidOperationException)
             { }

@@ -80,8 +80,8 @@ namespace FendeFen
                 if (mode == InsertMode.Insert)
                 {
                     // Keep the selection and write after it.
-                    object start = Microsoft.Office.Interop.Word.WdCollapseDirection.wdCollapseEnd;
-                    r.Collapse(ref start);
+                    object toEnd = Microsoft.Office.Interop.Word.WdCollapseDirection.wdCollapseEnd;
+                    r.Collapse(ref toEnd);
                 }
 
                 // In replace mode this overwrites the whole selection; with a collapsed cursor it

@@ -327,10 +327,10 @@ namespace FendeFen
             // fields; older servers send the entities array alone.
             if (entities == null && result != null)
             {
-                JToken found = result["problems"];
-                if (found != null)
+                JToken reported = result["problems"];
+                if (reported != null)
                 {
-                    foreach (JToken p in found)
+                    foreach (JToken p in reported)
                     {
                         string text = (string)p;
                         // Problems are read even when the caller passed no list, but only kept
@@ -362,7 +362,7 @@ namespace FendeFen
                 entities = result["entities"] as JArray;
             }
 
-            List<KnownEntity> found2 = new List<KnownEntity>();
+            List<KnownEntity> found = new List<KnownEntity>();
             // A reply with no entities array yields an empty list rather than an exception.
             foreach (JToken e in entities ?? new JArray())
             {
@@ -370,17 +370,17 @@ namespace FendeFen
                 // Entities with a blank value are skipped, matching the promise of non-empty
                 // values only; a missing kind defaults to "entity".
                 if (string.IsNullOrWhiteSpace(value)) continue;
-                found2.Add(new KnownEntity(value, (string)e["kind"] ?? "entity", (string)e["origin"]));
+                found.Add(new KnownEntity(value, (string)e["kind"] ?? "entity", (string)e["origin"]));
             }
-            return found2;
+            return found;
         }
 
         /// <summary>
         /// Records whose name contains the given text, at most 100 plus the included id, and whether the
         /// list was cut short, for the Law Case / Case selection dropdown.
         /// </summary>
-        public static System.Collections.Generic.List<McpNamedRecord> SearchMatters(FendeFenOdvjetnikRibbon ribbon, string resModel, string pattern,
-                                                                                    int includeId, out bool truncated, out string problem)
+        public static List<McpNamedRecord> SearchMatters(FendeFenOdvjetnikRibbon ribbon, string resModel, string pattern,
+                                                     int includeId, out bool truncated, out string problem)
         {
             truncated = false;
             problem = null;
@@ -403,7 +403,7 @@ namespace FendeFen
                 rows = result["records"] as JArray;
             }
 
-            System.Collections.Generic.List<McpNamedRecord> found = new System.Collections.Generic.List<McpNamedRecord>();
+            List<McpNamedRecord> found = new List<McpNamedRecord>();
             foreach (JToken r in rows ?? new JArray())
             {
                 found.Add(new McpNamedRecord { Id = (int?)r["id"] ?? 0, Name = (string)r["name"] ?? "" });

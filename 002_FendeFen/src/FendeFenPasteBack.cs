@@ -54,7 +54,7 @@ namespace FendeFen
             var answer = new PastedAnswer();
             if (string.IsNullOrWhiteSpace(pasted)) return answer;
 
-            string nl = '\n'.ToString();
+            string nl = "\n";
             // CRLF is replaced first, else each CRLF would become two line breaks and add blank
             // lines to every option.
             string full = pasted.Replace("\r\n", nl).Replace('\r', '\n');
@@ -64,10 +64,10 @@ namespace FendeFen
             int repaired = 0;
             // Only the E-number is kept: any label after it, up to 60 characters and starting with
             // a non-letter, non-digit, is dropped with the escaping.
-            full = EscapedPlaceholder.Replace(full, _ =>
+            full = EscapedPlaceholder.Replace(full, m =>
             {
                 repaired++;
-                return "[[" + _.Groups[1].Value + "]]";
+                return "[[" + m.Groups[1].Value + "]]";
             });
             if (repaired > 0) answer.Notes.Add(repaired + " placeholder(s) arrived with escaped brackets and were repaired");
 
@@ -76,7 +76,7 @@ namespace FendeFen
 
             var before = new StringBuilder();
             var after = new StringBuilder();
-            var body = (StringBuilder)null;
+            StringBuilder body = null;
             PastedOption option = null;
             bool optionsOpened = false;
 
@@ -149,7 +149,7 @@ namespace FendeFen
             // A fence is stripped only when it both opens and closes the body; a lone opening
             // fence is left in place.
             if (lines.Count >= 2 && Fence.IsMatch(lines[0]) && Fence.IsMatch(lines[lines.Count - 1]))
-                return string.Join('\n'.ToString(), lines.Skip(1).Take(lines.Count - 2)).Trim();
+                return string.Join("\n", lines.Skip(1).Take(lines.Count - 2)).Trim();
             return body;
         }
     }

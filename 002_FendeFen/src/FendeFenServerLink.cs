@@ -143,8 +143,8 @@ namespace FendeFen
         {
             // Aggregates are peeled first, then HTTP and reflection wrappers, so a socket error
             // inside a task inside an HttpRequestException is still found.
-            while (error is AggregateException && ((AggregateException)error).InnerException != null)
-                error = ((AggregateException)error).InnerException;
+            while (error is AggregateException && error.InnerException != null)
+                error = error.InnerException;
             while ((error is HttpRequestException || error is System.Reflection.TargetInvocationException)
                     && error.InnerException != null)
                 error = error.InnerException;
