@@ -34,8 +34,7 @@ namespace FendeFen
         {
             // Keeps the first eight letters or digits in lower case. Example: "AB-12_cd/34ef9"
             // gives "ab12cd34".
-            var clean = new string(System.Linq.Enumerable.ToArray(
-                System.Linq.Enumerable.Take((documentId ?? "").Where(char.IsLetterOrDigit), 8))).ToLowerInvariant();
+            var clean = new string((documentId ?? "").Where(char.IsLetterOrDigit).Take(8).ToArray()).ToLowerInvariant();
             // A tag shorter than six characters is replaced by "", which removes the marker
             // instruction from the instructions file.
             return clean.Length >= 6 ? clean : "";

@@ -6,7 +6,6 @@ using System.Text;
 using System.Threading;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
-using RedactionRow = FendeFen.RedactionMapEntry;
 namespace FendeFen
 {
     /// <summary>
@@ -55,8 +54,8 @@ namespace FendeFen
         /// <summary>The active entries of the shared history whose values this
         /// document's ledger has not already settled, kept or removed. Nothing
         /// is written here; the caller decides what to do with the result.</summary>
-        public static System.Collections.Generic.List<RedactionMapEntry> SharedToSeed(
-            RedactionLedger document, System.Collections.Generic.IEnumerable<RedactionMapEntry> sharedHistory)
+        public static List<RedactionMapEntry> SharedToSeed(
+            RedactionLedger document, IEnumerable<RedactionMapEntry> sharedHistory)
         {
             // Values this document has settled either way, compared after
             // RedactionLedger.Normalise and ignoring case, so "Smith" and "SMITH" count as the
@@ -133,9 +132,9 @@ namespace FendeFen
         }
 
         /// <summary>The normalised values still active in the shared ledger.</summary>
-        public static System.Collections.Generic.HashSet<string> SharedActive(string sharedPath)
+        public static HashSet<string> SharedActive(string sharedPath)
         {
-            return new System.Collections.Generic.HashSet<string>(
+            return new HashSet<string>(
                 new RedactionLedger(ReadLedger(sharedPath)).ActiveEntries().Select(e => RedactionLedger.Normalise(e.Value)),
                 StringComparer.OrdinalIgnoreCase);
         }
@@ -151,7 +150,7 @@ namespace FendeFen
         /// <summary>Record what was just decided: one entry for every word,
         /// appended under a lock against the ledger as it is NOW. Nothing is
         /// applied anywhere by this.</summary>
-        public static void AppendLedger(string path, IEnumerable<RedactionRow> entries, string documentLabel)
+        public static void AppendLedger(string path, IEnumerable<RedactionMapEntry> entries, string documentLabel)
         {
             // Materialised once, before the lock is taken, so the caller's sequence is not
             // enumerated again on a retry.
@@ -186,13 +185,13 @@ namespace FendeFen
             });
         }
 
-        private static List<RedactionRow> OpsFrom(JObject root)
+        private static List<RedactionMapEntry> OpsFrom(JObject root)
         {
-            var list = new List<RedactionRow>();
+            var list = new List<RedactionMapEntry>();
             var ops = (root["ops"] as JArray) ?? new JArray();
             foreach (JToken o in ops)
             {
-                list.Add(new RedactionRow
+                list.Add(new RedactionMapEntry
                 {
                     Op = (string)o["op"] ?? "add",
                     Value = (string)o["value"] ?? "",
@@ -247,14 +246,14 @@ namespace FendeFen
                 // A retried write runs this again, so only the last run's words are listed.
                 added.Clear();
                 var root = existing.Length == 0 ? new JObject() : Parse(existing, path);
-                var words2 = (root["words"] as JArray) ?? new JArray();
+                var stored = (root["words"] as JArray) ?? new JArray();
                 // Matched ignoring case against what the file holds now, under the lock, so a word
                 // another user has just added is not added twice.
                 var have = new HashSet<string>(
-                    words2.Select(w => (string)w["word"] ?? ""), StringComparer.OrdinalIgnoreCase);
+                    stored.Select(w => (string)w["word"] ?? ""), StringComparer.OrdinalIgnoreCase);
                 foreach (string w in candidates.Where(w => !have.Contains(w)))
                 {
-                    words2.Add(new JObject
+                    stored.Add(new JObject
                     {
                         ["word"] = w, ["by"] = by ?? "",
                         ["at"] = DateTime.UtcNow.ToString("o")
@@ -263,7 +262,7 @@ namespace FendeFen
                     // moment of writing.
                     added.Add(w);
                 }
-                root["words"] = words2;
+                root["words"] = stored;
                 return root.ToString(Formatting.Indented);
             });
             return added;
@@ -329,7 +328,7 @@ namespace FendeFen
             {
                 // Converted to InvalidDataException, so callers can tell a damaged file apart from
                 // a locked one, which raises IOException.
-                throw new System.IO.InvalidDataException("'" + path + "' is damaged and was left untouched ("
+                throw new InvalidDataException("'" + path + "' is damaged and was left untouched ("
                     + e.Message + ")."
                     + (File.Exists(path + ".bak") ? " The previous version is beside it as " + Path.GetFileName(path) + ".bak." : ""));
             }

@@ -25,7 +25,7 @@ namespace FendeFen
             return list;
         }
         public const string DefaultRoot = @"C:\FendeFen";
-        public const string RegistryKey = "Addin_Local_Root";
+        public const string LocalRootKey = "Addin_Local_Root";
 
         public const string LocalModeKey = "Addin_Local_Mode";
 
@@ -34,7 +34,7 @@ namespace FendeFen
             var configured = "";
             // A failed registry read counts as no configured folder, so the defaults are still
             // tried.
-            try { configured = FendeFenLocalRegistry.ReadFromRegistry(RegistryKey, ""); } catch (Exception) { }
+            try { configured = FendeFenLocalRegistry.ReadFromRegistry(LocalRootKey, ""); } catch (Exception) { }
             return Resolve(Candidates(configured, Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData)), out problem);
         }
 

@@ -83,8 +83,8 @@ namespace FendeFen
         // ----- pages without a text layer ----------------------------------
 
         /// <summary>Fills in result.PageTexts for exactly the pages that need
-        /// reading. See FendeFenTextExtractor.AssemblePages for how the page is
-        /// then chosen per page.</summary>
+        /// reading. See ReadPage for how the reading is then chosen per
+        /// page.</summary>
         public static void CompletePdf(byte[] pdf, ExtractedText result, string languageTag)
         {
             // A PDF where every page has a text layer never needs an OCR engine.
@@ -146,13 +146,13 @@ namespace FendeFen
         /// text yet, and marks those pages as taken unchecked.</summary>
         private static void UseScannerLayersUnchecked(ExtractedText result)
         {
-            foreach (var lay in result.EmbeddedTexts)
+            foreach (var layer in result.EmbeddedTexts)
             {
                 // Text already chosen for a page is never overwritten.
-                if (result.PageTexts.ContainsKey(lay.Key)) continue;
-                result.PageTexts[lay.Key] = lay.Value;
-                if (!result.PagesFromScannerUnchecked.Contains(lay.Key))
-                    result.PagesFromScannerUnchecked.Add(lay.Key);
+                if (result.PageTexts.ContainsKey(layer.Key)) continue;
+                result.PageTexts[layer.Key] = layer.Value;
+                if (!result.PagesFromScannerUnchecked.Contains(layer.Key))
+                    result.PagesFromScannerUnchecked.Add(layer.Key);
             }
         }
 

@@ -98,15 +98,15 @@ namespace FendeFen
                     {
                         result.Pages++;
                         string raw = UglyToad.PdfPig.DocumentLayoutAnalysis.TextExtractor.ContentOrderTextExtractor.GetText(page, true) ?? "";
-                        // Cover at least 0.85 sends the page to OCR even when its text layer reads
-                        // well.
-                        bool imageOnly = ImageCover(page) >= ScanImageCover;
+                        // Cover at least ScanImageCover sends the page to OCR even when its text
+                        // layer reads well.
+                        bool looksScanned = ImageCover(page) >= ScanImageCover;
                         // A scan can still carry a text layer of its own. It is kept, so
                         // that OCR of the page can be set against it.
-                        if (imageOnly && raw.Any(char.IsLetter))
+                        if (looksScanned && raw.Any(char.IsLetter))
                             result.EmbeddedTexts[page.Number] = raw.Trim();
                         // A page goes either to PageTexts or to PagesNeedingOcr, never to both.
-                        if (imageOnly || PageNeedsOcr(raw))
+                        if (looksScanned || PageNeedsOcr(raw))
                             result.PagesNeedingOcr.Add(page.Number);
                         else
                             result.PageTexts[page.Number] = raw.Trim();
@@ -166,8 +166,7 @@ namespace FendeFen
                 if (!string.IsNullOrEmpty(result.OcrProblem))
                     result.Warnings.Add("'" + result.FileName + "': " + result.OcrProblem);
             }
-            // Added on both branches, so a file that is sent in no form still records which layers
-            // were kept.
+            // Pages whose own text layer read better than OCR are noted.
             if (result.PagesFromScannerLayer.Count > 0)
                 result.Notes.Add("page(s) " + string.Join(", ", result.PagesFromScannerLayer) + ": the text already in the file read better than OCR and was kept");
         }
@@ -210,7 +209,7 @@ namespace FendeFen
             // Fewer than 30 letters counts as weak however well they read.
             if (letters < 30) return true;                           // nothing there at all
             int readingLetters = Tokens(text).Where(t => t.Length >= 3 && HasVowel(t)).Sum(t => t.Length);
-            // Weak when under half the letters sit in three-letter tokens with a vowel; 100
+            // Weak when under half the letters sit in tokens of three or more letters with a vowel; 100
             // letters with only 40 in such words is weak.
             return readingLetters < letters * 0.5;
         }

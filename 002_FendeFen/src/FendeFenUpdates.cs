@@ -95,10 +95,10 @@ namespace FendeFen
             Version now;
             // An unparseable current version means nothing is ever offered.
             if (!Version.TryParse(current ?? "", out now)) { return null; }
-            Version taken;
+            Version skippedVersion;
             // A skipped version counts only if it is above the running one: with 1.2.0 running and
             // 1.3.0 skipped, only 1.3.1 and up qualify.
-            Version notBelow = Version.TryParse(skipped ?? "", out taken) && taken > now ? taken : now;
+            Version notBelow = Version.TryParse(skipped ?? "", out skippedVersion) && skippedVersion > now ? skippedVersion : now;
 
             return (releases ?? Enumerable.Empty<UpdateRelease>())
                 .Where(r => !r.Withdrawn && r.Version > notBelow)

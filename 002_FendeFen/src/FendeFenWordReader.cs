@@ -42,7 +42,7 @@ namespace FendeFen
                 {
                     // ConfirmConversions off so a native .doc opens silently instead
                     // of blocking on Word's converter dialogue.
-                    opened = (Word.Document)app.Documents.Open(
+                    opened = app.Documents.Open(
                         FileName: full, ReadOnly: true, Visible: false, AddToRecentFiles: false,
                         PasswordDocument: NoPassword, ConfirmConversions: false,
                         OpenAndRepair: false, NoEncodingDialog: true);

@@ -34,7 +34,7 @@ namespace Tests
             FendeFenLocalRegistry.StoreInRegistry(FendeFenLocalRegistry.Key_Odoo_User, "2");
             FendeFenSecretStore.WriteSecret(FendeFenLocalRegistry.Key_Odoo_Token, "office-token");
             FendeFenLocalRegistry.StoreInRegistry(FendeFenLocalStore.LocalModeKey, local ? "true" : "false");
-            FendeFenLocalRegistry.StoreInRegistry(FendeFenLocalStore.RegistryKey, root);
+            FendeFenLocalRegistry.StoreInRegistry(FendeFenLocalStore.LocalRootKey, root);
             FendeFenLocalRegistry.StoreInRegistry("Addin_Panel_Width", "300");
             var app = new Word.Application();
             var ribbon = (FendeFenOdvjetnikRibbon)new ThisAddIn().Connect(app);
