@@ -73,7 +73,7 @@ namespace FendeFen
                 // Indexes run 1..Count, and the loop goes downward so each deletion cannot shift
                 // the index of a part not yet visited.
                 for (int i = ours.Count; i >= 1; i--)
-                    ((Office.CustomXMLPart)ours[i]).Delete();
+                    ours[i].Delete();
                 // Old parts are deleted before the new one is added, so TryGet afterwards finds
                 // only the fresh GUID. If a delete throws, the add is skipped and the document may
                 // be left without any identity.
@@ -89,16 +89,16 @@ namespace FendeFen
         }
 
         /// <summary>Removes our parts; reports whether any were removed.</summary>
-        public static bool Strip(Microsoft.Office.Interop.Word.Document document)
+        public static bool Strip(Word.Document document)
         {
             if (document == null) return false;
             bool removed = false;
             try
             {
-                Microsoft.Office.Core.CustomXMLParts ours = document.CustomXMLParts.SelectByNamespace(Namespace);
+                Office.CustomXMLParts ours = document.CustomXMLParts.SelectByNamespace(Namespace);
                 for (int i = ours.Count; i >= 1; i--)
                 {
-                    ((Microsoft.Office.Core.CustomXMLPart)ours[i]).Delete();
+                    ours[i].Delete();
                     // Set per deletion, so a failure midway still reports true when earlier parts
                     // were removed.
                     removed = true;
@@ -147,7 +147,7 @@ namespace FendeFen
             // position 24; otherwise a hard cut at 63 keeps a short first word from leaving a
             // stub. Example: an 80-character label with its last early space at 50 becomes 50
             // characters plus the ellipsis.
-            return label.Substring(0, at > 24 ? at : 63).TrimEnd(new char[0]) + "…";
+            return label.Substring(0, at > 24 ? at : 63).TrimEnd() + "…";
         }
     }
 

@@ -307,20 +307,20 @@ namespace FendeFen
                 }
             }
             var ops = new List<RedactionMapEntry>();
-            var count = 0;
-            string name = null;
+            var serverMatterId = 0;
+            string serverMatterModel = null;
             try
             {
                 var request = "{\"document_uuid\":" + FendeFenMcpChat.Json(DocumentUuid) + "}";
                 var result = FendeFenMcpChat.CallModel(_ribbon, CacheModel, "cache_load", "[]", request);
                 // A server reply without a matter leaves 0 and "", which never overrides a matter
                 // given by the caller.
-                count = (int?)result["matter_id"] ?? 0;
-                name = (string)result["matter_model"] ?? "";
+                serverMatterId = (int?)result["matter_id"] ?? 0;
+                serverMatterModel = (string)result["matter_model"] ?? "";
                 // Re-evaluated on every fetch, so a server that stops reporting roles stops
                 // receiving them.
                 ServerHoldsRoles = (bool?)result["roles"] == true;
-                foreach (var item in (IEnumerable<JToken>)result["ops"] ?? new JArray())
+                foreach (var item in result["ops"] ?? new JArray())
                 {
                     ops.Add(new RedactionMapEntry
                     {
@@ -344,14 +344,13 @@ namespace FendeFen
             // The new ledger starts with nothing pending, so edits made before the fetch must
             // already have been taken out by the caller.
             Ledger = new RedactionLedger(ops);
-            // The matter id and its name travel together.
             HistoryKnown = true;
             // The server's matter is used only when the caller gave none. Id and name are taken
             // together so a name from one matter never pairs with another's id.
-            if (MatterId == 0 && count != 0)
+            if (MatterId == 0 && serverMatterId != 0)
             {
-                MatterId = count;
-                if (!string.IsNullOrEmpty(name)) MatterModel = name;
+                MatterId = serverMatterId;
+                if (!string.IsNullOrEmpty(serverMatterModel)) MatterModel = serverMatterModel;
             }
             return true;
         }

@@ -45,15 +45,15 @@ namespace FendeFen
 
             int ligatures = 0, removed = 0, joins = 0;
 
-            var out1 = new StringBuilder(text.Length + 16);
+            var cleaned = new StringBuilder(text.Length + 16);
             foreach (char c in text)
             {
                 string expanded;
-                if (Ligatures.TryGetValue(c, out expanded)) { out1.Append(expanded); ligatures++; continue; }
+                if (Ligatures.TryGetValue(c, out expanded)) { cleaned.Append(expanded); ligatures++; continue; }
                 if (System.Array.IndexOf(Invisible, c) >= 0) { removed++; continue; }
-                out1.Append(c);
+                cleaned.Append(c);
             }
-            text = out1.ToString();
+            text = cleaned.ToString();
 
             // The rejoin runs after the invisible characters are removed, so a soft hyphen between
             // the hyphen and the line break cannot stop the match.
