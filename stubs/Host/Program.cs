@@ -199,7 +199,7 @@ namespace OfficeHost
 
         // ---- Word: the active document's text, whose caret and selection are Word's Selection ----
 
-        private static string Shown(Word.Document doc)
+        private static string EditorText(Word.Document doc)
         {
             string text = doc.Content.Text;
             return text.Substring(0, text.Length - 1).Replace('\r', '\n');
@@ -211,7 +211,7 @@ namespace OfficeHost
             syncing = true;
             try
             {
-                string text = active == null ? "" : Shown(active);
+                string text = active == null ? "" : EditorText(active);
                 if (active != shown || editor.Text != text)
                 {
                     shown = active;
@@ -230,7 +230,7 @@ namespace OfficeHost
         private void PushText()
         {
             if (syncing || shown == null) return;
-            string box = editor.Text, doc = Shown(shown);
+            string box = editor.Text, doc = EditorText(shown);
             if (box == doc) return;
             int p = 0, q = 0;
             while (p < box.Length && p < doc.Length && box[p] == doc[p]) p++;

@@ -86,7 +86,7 @@ namespace StandIn
                 lock (_gate) reply = Route(verb, path, body.ToArray(), context.Request.Headers["Authorization"], out status);
             }
             catch (Exception ex) { status = 500; reply = new JObject { ["error"] = ex.Message }; }
-            byte[] bytes = Encoding.UTF8.GetBytes(((JToken)reply).ToString(Formatting.None));
+            byte[] bytes = Encoding.UTF8.GetBytes(reply.ToString(Formatting.None));
             try
             {
                 context.Response.StatusCode = status;

@@ -1,6 +1,7 @@
 // Stands in for Windows.Foundation (the async operation types and Size), Windows.Storage.Streams
-// (IBuffer, IRandomAccessStream, InMemoryRandomAccessStream) and the AsTask / AsBuffer extensions
-// of System.Runtime.InteropServices.WindowsRuntime: each operation is a .NET Task on the pool.
+// (IBuffer, IRandomAccessStream, InMemoryRandomAccessStream), the AsTask extensions of System and
+// the AsBuffer extension of System.Runtime.InteropServices.WindowsRuntime: each operation is a .NET
+// Task on the pool.
 using System;
 using System.IO;
 using System.Threading.Tasks;
@@ -53,7 +54,7 @@ namespace Windows.Storage.Streams
     }
 }
 
-namespace System.Runtime.InteropServices.WindowsRuntime
+namespace System
 {
     public static class WindowsRuntimeSystemExtensions
     {
@@ -61,7 +62,10 @@ namespace System.Runtime.InteropServices.WindowsRuntime
         public static Task<T> AsTask<T>(this IAsyncOperation<T> source) { return (Task<T>)((Work)source).Task; }
         public static Task<T> AsTask<T, P>(this IAsyncOperationWithProgress<T, P> source) { return (Task<T>)((Work)source).Task; }
     }
+}
 
+namespace System.Runtime.InteropServices.WindowsRuntime
+{
     public static class WindowsRuntimeBufferExtensions
     {
         public static IBuffer AsBuffer(this byte[] source) { return new ByteBuffer { Bytes = source }; }

@@ -18,7 +18,7 @@ namespace Windows.Data.Pdf
         PdfDocument(byte[] pdf)
         {
             this.pdf = pdf;
-            string info = Encoding.UTF8.GetString(Tool.Run("pdfinfo", "-f 1 -l 2147483647 -", pdf));
+            string info = Encoding.UTF8.GetString(Tool.Run("pdfinfo", "-f 1 -l " + int.MaxValue + " -", pdf));
             // "Page    1 size: 612 x 792 pts" then "Page    1 rot:  90"; Size is in DIPs (1/96 inch), turned as shown.
             foreach (Match m in Regex.Matches(info, @"^Page +\d+ size: +([\d.]+) x ([\d.]+) pts.*\n^Page +\d+ rot: +(\d+)", RegexOptions.Multiline))
             {

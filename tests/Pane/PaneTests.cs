@@ -27,7 +27,7 @@ namespace Tests
         string root = Path.Combine(Path.GetTempPath(), "fendefen-pane-" + Guid.NewGuid().ToString("N"));
 
         /// <summary>Word with the add-in connected and one document holding the text.</summary>
-        FendeFenOdvjetnikRibbon Word(string text, string url, bool local = false)
+        FendeFenOdvjetnikRibbon StartWord(string text, string url, bool local = false)
         {
             FendeFenLocalRegistry.StoreInRegistry(FendeFenLocalRegistry.Key_Odoo_URL, url);
             FendeFenLocalRegistry.StoreInRegistry(FendeFenLocalRegistry.Key_Odoo_Database, "office");
@@ -72,7 +72,7 @@ namespace Tests
 
         static IEnumerable<Control> All(Control c) { return new[] { c }.Concat(c.Controls.Cast<Control>().SelectMany(All)); }
 
-        static void Show(Control c)
+        static void SelectTabsHolding(Control c)
         {
             for (Control p = c.Parent; p != null; p = p.Parent)
                 if (p is TabPage) ((TabControl)p.Parent).SelectedTab = (TabPage)p;
@@ -81,7 +81,7 @@ namespace Tests
         static void Click(Control root, string text)
         {
             Button button = All(root).OfType<Button>().First(b => b.Text == text);
-            Show(button);
+            SelectTabsHolding(button);
             typeof(Button).GetMethod("OnClick", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(button, new object[] { EventArgs.Empty });
         }
 
@@ -92,7 +92,7 @@ namespace Tests
 
         static void Pick(ListView list, string text)
         {
-            Show(list);
+            SelectTabsHolding(list);
             foreach (ListViewItem item in list.Items) item.Selected = item.Text == text;
         }
 
@@ -141,7 +141,7 @@ namespace Tests
             Dialogs.Reset();
             using (var server = ServerFixture.Start())
             {
-                FendeFenOdvjetnikRibbon ribbon = Word(Names, server.Url);
+                FendeFenOdvjetnikRibbon ribbon = StartWord(Names, server.Url);
                 ucAskGPT pane = Open(ribbon);
                 Microsoft.Office.Tools.CustomTaskPane taskPane = Globals.ThisAddIn.CustomTaskPanes.Single();
                 Assert.Equal(360, taskPane.Width);
@@ -160,7 +160,7 @@ namespace Tests
             Dialogs.Reset();
             using (var server = ServerFixture.Start())
             {
-                FendeFenOdvjetnikRibbon ribbon = Word(Names, server.Url);
+                FendeFenOdvjetnikRibbon ribbon = StartWord(Names, server.Url);
                 ucAskGPT pane = Open(ribbon);
                 ChooseCase(pane, "Novak v. Horvat Gradnja");
                 Ask(pane, "Who pays [[E9]]?");
@@ -191,7 +191,7 @@ namespace Tests
             Dialogs.Reset();
             using (var server = ServerFixture.Start())
             {
-                FendeFenOdvjetnikRibbon ribbon = Word(Names, server.Url);
+                FendeFenOdvjetnikRibbon ribbon = StartWord(Names, server.Url);
                 ucAskGPT pane = Open(ribbon);
                 ChooseCase(pane, "Novak v. Horvat Gradnja");
                 Doc.Range(0, 36).Select();
@@ -215,7 +215,7 @@ namespace Tests
             Dialogs.Reset();
             using (var server = ServerFixture.Start())
             {
-                FendeFenOdvjetnikRibbon ribbon = Word(Names, server.Url);
+                FendeFenOdvjetnikRibbon ribbon = StartWord(Names, server.Url);
                 Redacted(ribbon, null, "Ana Novak");
                 string path = Path.Combine(Path.GetTempPath(), "pane-" + Guid.NewGuid().ToString("N") + ".docx");
                 Doc.SaveAs2(path);
@@ -242,7 +242,7 @@ namespace Tests
             Dialogs.Reset();
             using (var server = ServerFixture.Start())
             {
-                FendeFenOdvjetnikRibbon ribbon = Word(Names, server.Url);
+                FendeFenOdvjetnikRibbon ribbon = StartWord(Names, server.Url);
                 ucAskGPT pane = Open(ribbon);
                 pane._input.Text = "Summarise it";
                 Click(pane, pane._send.Text);
@@ -261,7 +261,7 @@ namespace Tests
             Dialogs.Reset();
             using (var server = ServerFixture.Start())
             {
-                FendeFenOdvjetnikRibbon ribbon = Word(Names + " Marko Horvat testified.", server.Url);
+                FendeFenOdvjetnikRibbon ribbon = StartWord(Names + " Marko Horvat testified.", server.Url);
                 ucAskGPT pane = Open(ribbon);
                 ChooseCase(pane, "Novak v. Horvat Gradnja");
                 Ask(pane, "Who sued?");
@@ -289,7 +289,7 @@ namespace Tests
         {
             Dialogs.Reset();
             var server = ServerFixture.Start();
-            FendeFenOdvjetnikRibbon ribbon = Word(Names + " Marko Horvat testified.", server.Url);
+            FendeFenOdvjetnikRibbon ribbon = StartWord(Names + " Marko Horvat testified.", server.Url);
             ucAskGPT pane = Open(ribbon);
             ChooseCase(pane, "Novak v. Horvat Gradnja");
             server.Stop();
@@ -325,7 +325,7 @@ namespace Tests
             Dialogs.Reset();
             using (var server = ServerFixture.Start())
             {
-                FendeFenOdvjetnikRibbon ribbon = Word("Ana Novak sued Horvat Gradnja d.o.o. in Zagreb. Witness Marko Babic and the Mediator agreed. Judge Petra Ilic presided.", server.Url);
+                FendeFenOdvjetnikRibbon ribbon = StartWord("Ana Novak sued Horvat Gradnja d.o.o. in Zagreb. Witness Marko Babic and the Mediator agreed. Judge Petra Ilic presided.", server.Url);
                 ucAskGPT pane = Open(ribbon);
                 ChooseCase(pane, "Novak v. Horvat Gradnja");
                 string uuid = pane._uuid;
@@ -386,10 +386,10 @@ namespace Tests
             Dialogs.Reset();
             using (var server = ServerFixture.Start())
             {
-                FendeFenOdvjetnikRibbon ribbon = Word("Horvat Gradnja d.o.o. paid the rent.", server.Url);
+                FendeFenOdvjetnikRibbon ribbon = StartWord("Horvat Gradnja d.o.o. paid the rent.", server.Url);
                 string pdf = Path.Combine(root, "Receipt.pdf"), text = Path.Combine(root, "Lease.txt");
                 Directory.CreateDirectory(root);
-                Doc.SaveAs2(pdf, Microsoft.Office.Interop.Word.WdSaveFormat.wdFormatPDF);
+                Doc.SaveAs2(pdf, Word.WdSaveFormat.wdFormatPDF);
                 File.WriteAllText(text, "The lease was signed by Ana Novak.");
                 Doc.Range(0, 0).Text = "Ana Novak sued. ";
                 ucAskGPT pane = Open(ribbon);
@@ -420,7 +420,7 @@ namespace Tests
         public void LocalModeExportsThenAPastedAnswerPlacesOptionBWithTheRealNames()
         {
             Dialogs.Reset();
-            FendeFenOdvjetnikRibbon ribbon = Word(Names, "", local: true);
+            FendeFenOdvjetnikRibbon ribbon = StartWord(Names, "", local: true);
             Redacted(ribbon, root, "Ana Novak", "Horvat Gradnja d.o.o.");
             ucAskGPT pane = Open(ribbon);
             Assert.Equal("Redact & Export", pane._send.Text.Replace("&&", "&"));
