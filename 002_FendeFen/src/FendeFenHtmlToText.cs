@@ -1,6 +1,4 @@
-using System;
 using System.Collections.Generic;
-using System.IO.Compression;
 using System.Net;
 using System.Text;
 

@@ -1,24 +1,14 @@
-using UglyToad.PdfPig;
-using UglyToad.PdfPig.Content;
-using System.Net.Http;
 using System.Windows.Forms;
 using Microsoft.Office.Core;
 using Microsoft.Office.Interop.Word;
-using stdole;
 using System;
 using System.Globalization;
 using System.Runtime.InteropServices;
 using System.Drawing;
 using System.Reflection;
 using System.IO;
-using Newtonsoft.Json;
-using Newtonsoft.Json.Linq;
-using BelviRix;
 using SydaVik;
 using System.Collections.Generic;
-using System.Linq;
-using System.Reflection.Emit;
-using Microsoft.Web.WebView2.Core;
 
 namespace FendeFen
 {

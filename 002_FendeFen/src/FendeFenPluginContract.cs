@@ -1,7 +1,3 @@
-using System;
-using Newtonsoft.Json;
-using Newtonsoft.Json.Linq;
-
 namespace FendeFen
 {
     /// <summary>

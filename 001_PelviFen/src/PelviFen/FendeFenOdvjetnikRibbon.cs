@@ -6,7 +6,6 @@ namespace PelviFen
     using Microsoft.Office.Interop.Outlook;
     using System;
     using SydaVik;
-    using System.Windows.Forms;
     using System.IO;
     using Newtonsoft.Json.Linq;
 

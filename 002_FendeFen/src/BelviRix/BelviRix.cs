@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Text;
-using System.Reflection;
 using System.IO;
 using System.Net.Http;
 using System.Threading.Tasks;
