@@ -25,9 +25,9 @@ namespace FendeFen
         /// <summary>The one place the states are decided, so they cannot drift apart.</summary>
         public static void ApplySend(Button send, bool redacting)
         {
+            // A null button is ignored, so callers may pass a control that has not been built yet.
             if (send == null) return;
 
-            // A null button is ignored, so callers may pass a control that has not been built yet.
             if (redacting)
             {
                 send.Text = SafeSendText;
