@@ -209,8 +209,8 @@ namespace FendeFen
             // Fewer than 30 letters counts as weak however well they read.
             if (letters < 30) return true;                           // nothing there at all
             int readingLetters = Tokens(text).Where(t => t.Length >= 3 && HasVowel(t)).Sum(t => t.Length);
-            // Weak when under half the letters sit in tokens of three or more letters with a vowel; 100
-            // letters with only 40 in such words is weak.
+            // Weak when under half the letters sit in tokens of three or more letters with a
+            // vowel; 100 letters with only 40 in such words is weak.
             return readingLetters < letters * 0.5;
         }
 
