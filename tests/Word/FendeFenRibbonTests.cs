@@ -221,6 +221,9 @@ namespace Tests
             Assert.Equal(0, app.Documents.Count);
             var template = BelviRix.BelviRix.GetTemplates("fendefen_dts.fendefen_dt", "office", server.Url, "2", "office-token").Single(t => t.id == "1");
             Assert.Equal(4, template.templateVersions.Count);
+
+            OpenTemplate("Engagement letter", template.templateVersions[2]);
+            Assert.Contains("Revised. ", app.ActiveDocument.Content.Text);
         }
 
         [Fact]

@@ -425,7 +425,7 @@ private static bool IsPathInsideFolder(string folder, string path)
 public static bool UploadTemplate(string database, string serverURL, string userid, string token, string model, string fullPathFileName, string template_id)
 {
 	string document = Convert.ToBase64String(File.ReadAllBytes(fullPathFileName));
-	string document_filename = fullPathFileName.Substring(fullPathFileName.LastIndexOf('\\') + 1);
+	string document_filename = Path.GetFileName(fullPathFileName.Replace('\\', '/'));
 	string jsonRequest = "{\"jsonrpc\":\"2.0\",\"method\":\"call\",\"params\":{\"service\":\"object\",\"method\":\"execute\",\"args\":[\"" + database + "\",\"" + userid + "\",\"" + token + "\",";
 	jsonRequest += "\"" + model + "\",\"create\",[{\"template_id\" : " + template_id + ",\"date\": \"" + DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss") + "\",\"document_filename\": \"" + document_filename + "\",\"document\": \"" + document + "\"}]]}}";
 
